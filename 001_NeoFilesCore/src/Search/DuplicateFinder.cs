@@ -31,7 +31,7 @@ public static class DuplicateFinder
             foreach (var root in o.Roots)
             {
                 status?.Report("Durchsuche " + root);
-                foreach (var e in LocalLister.ListBranch(root, includeHidden: true, ct: ct))
+                foreach (var e in LocalLister.ListBranch(root, true, true, int.MaxValue, ct))
                     if (e.Size >= o.MinSize && mask.IsMatch(e.Name, false))
                         all.Add(new FileEntry(e.Name, e.FullPath, false, e.Size, e.Modified, e.Attributes)
                         { RelativeDirectory = Path.GetDirectoryName(e.FullPath)! });

@@ -81,7 +81,7 @@ public static class DirectoryCompare
         try
         {
             return Directory.Exists(dir)
-                ? LocalLister.List(dir, includeHidden: true).ToDictionary(e => e.Name, StringComparer.OrdinalIgnoreCase)
+                ? LocalLister.List(dir, true, true).ToDictionary(e => e.Name, StringComparer.OrdinalIgnoreCase)
                 : new Dictionary<string, FileEntry>(StringComparer.OrdinalIgnoreCase);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)

@@ -1,7 +1,5 @@
 namespace NeoFiles.Core.Tools;
 
-public enum DiffKind { Same, Inserted, Deleted, Changed }
-
 public sealed record DiffLine(DiffKind Kind, int? LeftNumber, string? Left, int? RightNumber, string? Right);
 
 /// <summary>Zeilenweiser Diff (Myers-Kürzeste-Folge) + Zeilen-Paarung für nebeneinander.</summary>
