@@ -30,6 +30,8 @@ public partial class App : Application
         }
 
         DispatcherUnhandledException += OnUnhandledException;
+        EventManager.RegisterClassHandler(typeof(System.Windows.Controls.TabItem), UIElement.PreviewMouseLeftButtonDownEvent,
+            new System.Windows.Input.MouseButtonEventHandler(OnTabItemMouseDown));
         CompanyBranding.Initialize();
         LoadTheme(AppSettings.Load().Theme);
 

@@ -13,7 +13,7 @@ public static class DirectoryCompare
     /// Runs on a worker thread. Cancelling stops the walk at the next folder or compared file, and
     /// the task ends cancelled instead of returning a partial list.
     /// </summary>
-    public static Task<List<SyncItem>> CompareAsync(string left, string right, SyncOptions o, IProgress<string>? status, CancellationToken ct)
+    public static Task<List<SyncItem>> CompareAsync(string left, string right, SyncOptions o, IProgress<string>? status, CancellationToken ct = default)
         => Task.Run(() =>
         {
             var mask = new Wildcard(o.Mask);

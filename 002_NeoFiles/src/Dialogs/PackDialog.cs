@@ -36,7 +36,7 @@ public sealed class PackDialog : FormDialog
         (string Name, PackFormat Format)[] options =
         {
             ("ZIP", PackFormat.Zip), ("TAR", PackFormat.Tar),
-            ("TAR.GZ", PackFormat.TarGz), ("GZ (eine Datei)", PackFormat.Gz),
+            ("TAR.GZ", PackFormat.TarGz), ("GZ (eine Datei)", PackFormat.GZip),
         };
         foreach (var (name, fmt) in options)
         {
@@ -45,7 +45,7 @@ public sealed class PackDialog : FormDialog
                 Content = name, GroupName = "fmt",
                 IsChecked = fmt == PackFormat.Zip,
                 Margin = new Thickness(0, 0, 16, 0),
-                IsEnabled = fmt != PackFormat.Gz || (entries.Count == 1 && !entries[0].IsDirectory),
+                IsEnabled = fmt != PackFormat.GZip || (entries.Count == 1 && !entries[0].IsDirectory),
             };
             PackFormat f = fmt;
             radio.Checked += (_, _) =>
@@ -59,7 +59,7 @@ public sealed class PackDialog : FormDialog
                 // For GZ the source file's own extension is put back before the archive extension,
                 // so the name still shows the original type. entries[0] is the only entry here,
                 // because GZ is enabled only for a single file.
-                path.Text = p + (f == PackFormat.Gz ? Path.GetExtension(entries[0].Name) : "") + ArchiveWriter.Extension(f);
+                path.Text = p + (f == PackFormat.GZip ? Path.GetExtension(entries[0].Name) : "") + ArchiveWriter.Extension(f);
             };
             radios.Add((radio, fmt));
             formats.Children.Add(radio);

@@ -106,11 +106,11 @@ public sealed class CompareWindow : ToolWindow
         /// </summary>
         public System.Windows.Media.Brush LeftBg => Line.Kind switch
         {
-            DiffKind.Removed => Del, DiffKind.Changed => Chg, DiffKind.Added => Gap, _ => Brushes.Transparent
+            DiffKind.Deleted => Del, DiffKind.Changed => Chg, DiffKind.Inserted => Gap, _ => Brushes.Transparent
         };
         public System.Windows.Media.Brush RightBg => Line.Kind switch
         {
-            DiffKind.Added => Ins, DiffKind.Changed => Chg, DiffKind.Removed => Gap, _ => Brushes.Transparent
+            DiffKind.Inserted => Ins, DiffKind.Changed => Chg, DiffKind.Deleted => Gap, _ => Brushes.Transparent
         };
     }
 
@@ -182,7 +182,7 @@ public sealed class CompareWindow : ToolWindow
             _list.ItemsSource = _rows;
             var blocks = CountBlocks();
             _status.Text = blocks == 0 ? "Die Dateien sind inhaltlich identisch ✓"
-                : $"{blocks} Unterschied(e) · {diff.Count(d => d.Kind == DiffKind.Changed)} geändert, {diff.Count(d => d.Kind == DiffKind.Removed)} entfernt, {diff.Count(d => d.Kind == DiffKind.Added)} hinzugefügt";
+                : $"{blocks} Unterschied(e) · {diff.Count(d => d.Kind == DiffKind.Changed)} geändert, {diff.Count(d => d.Kind == DiffKind.Deleted)} entfernt, {diff.Count(d => d.Kind == DiffKind.Inserted)} hinzugefügt";
             // Select the first changed block once the rows are shown.
             if (blocks > 0) Jump(1);
         }

@@ -161,7 +161,7 @@ public sealed class ConnectWindow : FormDialog
         _current = c;
         _name.Text = c.Name;
         // Any protocol value outside the three listed maps to index 0 (SFTP).
-        _protocol.SelectedIndex = c.Protocol switch { RemoteProtocol.Ftp => 1, RemoteProtocol.Ftps => 2, RemoteProtocol.FtpsImplicit => 3, _ => 0 };
+        _protocol.SelectedIndex = c.Protocol switch { RemoteProtocol.Ftp => 1, RemoteProtocol.FtpsExplicit => 2, RemoteProtocol.FtpsImplicit => 3, _ => 0 };
         _host.Text = c.Host;
         // Port 0 means the protocol's default port and is shown as an empty field.
         _port.Text = c.Port > 0 ? c.Port.ToString() : "";
@@ -186,7 +186,7 @@ public sealed class ConnectWindow : FormDialog
         }
         // An empty name falls back to the host, e.g. "ftp.example" as the list label.
         _current.Name = _name.Text.Trim().Length > 0 ? _name.Text.Trim() : _host.Text.Trim();
-        _current.Protocol = _protocol.SelectedIndex switch { 1 => RemoteProtocol.Ftp, 2 => RemoteProtocol.Ftps, 3 => RemoteProtocol.FtpsImplicit, _ => RemoteProtocol.Sftp };
+        _current.Protocol = _protocol.SelectedIndex switch { 1 => RemoteProtocol.Ftp, 2 => RemoteProtocol.FtpsExplicit, 3 => RemoteProtocol.FtpsImplicit, _ => RemoteProtocol.Sftp };
         _current.Host = _host.Text.Trim();
         // An empty field stores 0, meaning the default port. The range check above has already
         // rejected other unparsable text.

@@ -110,7 +110,7 @@ public sealed class MultiRenameWindow : ToolWindow
         var bar = new DockPanel { Margin = new Thickness(0, 14, 0, 10) };
         var buttons = new StackPanel { Orientation = Orientation.Horizontal };
         DockPanel.SetDock(buttons, Dock.Right);
-        buttons.Children.Add(Btn("Umbenennen", (_, _) => Execute(), accent: true));
+        buttons.Children.Add(Btn("Umbenennen", (_, _) => Execute(), primary: true));
         _undoButton = Btn("Rückgängig", (_, _) => Undo());
         _undoButton.IsEnabled = false;
         buttons.Children.Add(_undoButton);

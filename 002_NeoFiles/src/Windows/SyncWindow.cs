@@ -161,9 +161,9 @@ public sealed class SyncWindow : ToolWindow
         {
             row.Item.Action = row.Item.Action switch
             {
-                SyncAction.None => SyncAction.ToRight,
-                SyncAction.ToRight => SyncAction.ToLeft,
-                SyncAction.ToLeft => row.Item.State == SyncState.RightOnly ? SyncAction.DeleteRight :
+                SyncAction.None => SyncAction.CopyToRight,
+                SyncAction.CopyToRight => SyncAction.CopyToLeft,
+                SyncAction.CopyToLeft => row.Item.State == SyncState.RightOnly ? SyncAction.DeleteRight :
                                      row.Item.State == SyncState.LeftOnly ? SyncAction.DeleteLeft : SyncAction.None,
                 _ => SyncAction.None
             };
@@ -230,7 +230,7 @@ public sealed class SyncWindow : ToolWindow
         var rows = _list.SelectedItems.Cast<Row>().ToList();
         // Delete only clears the action and never sets a delete action. Other keys return
         // unhandled, so normal list navigation still works.
-        SyncAction? a = e.Key switch { Key.Left => SyncAction.ToLeft, Key.Right => SyncAction.ToRight, Key.Delete or Key.Space => SyncAction.None, _ => null };
+        SyncAction? a = e.Key switch { Key.Left => SyncAction.CopyToLeft, Key.Right => SyncAction.CopyToRight, Key.Delete or Key.Space => SyncAction.None, _ => null };
         if (a is null) return;
         foreach (Row row in rows) row.Item.Action = a.Value;
         // Stops the ListView from also handling the arrow keys.
@@ -258,7 +258,7 @@ public sealed class SyncWindow : ToolWindow
             SyncState.LeftNewer => "links neuer", SyncState.RightNewer => "rechts neuer",
             SyncState.DifferentContent => "≠ Inhalt", _ => "≠ Größe"
         };
-        public string Action => Item.Action switch { SyncAction.ToRight => "  →  ", SyncAction.ToLeft => "  ←  ", SyncAction.DeleteLeft => " ✗ links", SyncAction.DeleteRight => " ✗ rechts", _ => "" };
+        public string Action => Item.Action switch { SyncAction.CopyToRight => "  →  ", SyncAction.CopyToLeft => "  ←  ", SyncAction.DeleteLeft => " ✗ links", SyncAction.DeleteRight => " ✗ rechts", _ => "" };
         public string RightDate => Item.RightDate?.ToString("dd.MM.yyyy HH:mm") ?? "";
         public string RightSize => Item.RightSize == null ? (Item.IsDirectory && Item.State != SyncState.LeftOnly ? "<DIR>" : "") : Core.Model.SizeFormat.Short(Item.RightSize.Value);
     }
