@@ -154,9 +154,10 @@ public sealed class LocalSource : IFileSource
         private readonly string _dir;
         public LocalTarget(string dir) => _dir = dir;
         /// <summary>
-        /// relativePath may contain separators, as produced by ExpandDirectory.
+        /// relativePath may contain separators, as produced by ExpandDirectory; the remote sources
+        /// join theirs with a backslash, which becomes the local separator.
         /// </summary>
-        public string GetFullPath(string relativePath) => Path.Combine(_dir, relativePath);
+        public string GetFullPath(string relativePath) => Path.Combine(_dir, relativePath.Replace('\\', Path.DirectorySeparatorChar));
 
         public Task<TargetInfo> GetInfoAsync(string relativePath, CancellationToken ct)
         {
