@@ -59,27 +59,36 @@ public class ArchiveSourceTests
     }
 
     [Fact]
+    public async Task FoldersThatExistOnlyInEntryPathsAreListed()
+    {
+        using var t = new TempDir();
+        var path = Path.Combine(t.Path, "flat.zip");
+        using (var zip = System.IO.Compression.ZipFile.Open(path, System.IO.Compression.ZipArchiveMode.Create))
+        using (var w = new StreamWriter(zip.CreateEntry("x/y/z.txt").Open())) w.Write("z");
+        using var src = new ArchiveSource(path);
+
+        var x = Assert.Single(await src.ListAsync(src.ArchivePath, false, false, default));
+        Assert.Equal(("x", true), (x.Name, x.IsDirectory));
+        var y = Assert.Single(await src.ListAsync(x.FullPath, false, false, default));
+        Assert.Equal(("y", true), (y.Name, y.IsDirectory));
+        Assert.Equal(["x", "x/y", "x/y/z.txt"], (await src.ExpandAsync([x], null, default)).Select(i => i.RelativePath.Replace('\\', '/')));
+    }
+
+    [Fact]
     public async Task SearchFindsFilesInsideArchivesByNameAndText()
     {
         using var t = new TempDir();
         var archive = await Pack(t, PackFormat.Zip);
         Directory.Delete(t.Path + "/src", true);
 
-        async Task<List<FileEntry>> Find(SearchOptions o)
-        {
-            var hits = new List<FileEntry>();
-            await foreach (var e in FileSearch.Start(o, null, default).ReadAllAsync()) hits.Add(e);
-            return hits;
-        }
-
-        var byName = await Find(new SearchOptions { Roots = [t.Path], NamePattern = "one.txt", SearchInArchives = true });
+        var byName = await Hits.Of(new SearchOptions { Roots = [t.Path], NamePattern = "one.txt", SearchInArchives = true });
         var hit = Assert.Single(byName);
         Assert.Equal(string.Join(Path.DirectorySeparatorChar, archive, "pack", "data", "one.txt"), hit.FullPath);
 
-        var byText = await Find(new SearchOptions { Roots = [t.Path], NamePattern = "*", ContainsText = "welt", SearchInArchives = true });
+        var byText = await Hits.Of(new SearchOptions { Roots = [t.Path], NamePattern = "*", ContainsText = "welt", SearchInArchives = true });
         Assert.Equal("readme.txt", Assert.Single(byText).Name);
 
-        var without = await Find(new SearchOptions { Roots = [t.Path], NamePattern = "one.txt" });
+        var without = await Hits.Of(new SearchOptions { Roots = [t.Path], NamePattern = "one.txt" });
         Assert.Empty(without);
     }
 }

@@ -21,3 +21,14 @@ public sealed class TempDir : IDisposable
         try { Directory.Delete(Path, true); } catch (IOException) { }
     }
 }
+
+/// <summary>Runs a search to its end, as the search window reads it.</summary>
+public static class Hits
+{
+    public static async Task<List<Model.FileEntry>> Of(Search.SearchOptions o)
+    {
+        var hits = new List<Model.FileEntry>();
+        await foreach (var e in Search.FileSearch.Start(o, null, default).ReadAllAsync()) hits.Add(e);
+        return hits;
+    }
+}
