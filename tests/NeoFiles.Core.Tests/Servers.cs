@@ -11,6 +11,7 @@ namespace NeoFiles.Core.Tests;
 /// loopback ports, each with its own configuration in a temporary folder; the user and its
 /// password are made by test.sh.
 /// </summary>
+[System.Runtime.Versioning.UnsupportedOSPlatform("windows")]
 public sealed class Servers : IDisposable
 {
     public const string User = "neofiles", Password = "neofiles-test", KeyPassphrase = "schluessel";
