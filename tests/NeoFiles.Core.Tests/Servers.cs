@@ -11,7 +11,6 @@ namespace NeoFiles.Core.Tests;
 /// loopback ports, each with its own configuration in a temporary folder; the user and its
 /// password are made by test.sh.
 /// </summary>
-[System.Runtime.Versioning.UnsupportedOSPlatform("windows")]
 public sealed class Servers : IDisposable
 {
     public const string User = "neofiles", Password = "neofiles-test", KeyPassphrase = "schluessel";
@@ -24,7 +23,7 @@ public sealed class Servers : IDisposable
 
     public Servers()
     {
-        File.SetUnixFileMode(Dir, (UnixFileMode)0b111_101_101);
+        if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(Dir, (UnixFileMode)0b111_101_101);
         var anon = Directory.CreateDirectory(Path.Combine(Dir, "anon")).FullName;
         File.WriteAllText(Path.Combine(anon, "willkommen.txt"), "anonym");
         var empty = Directory.CreateDirectory(Path.Combine(Dir, "empty")).FullName;
