@@ -1,4 +1,3 @@
-using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.IO;
 using System.Windows;
@@ -267,6 +266,7 @@ public sealed partial class MainWindow : NeonWindow
     /// <summary>Columns or thumbnails for the panel's current tab, with the row style of the settings.</summary>
     private void ApplyView(FilePanel p)
     {
+        p.ShownView = p.Current?.State.View;
         var row = new Style(typeof(ListViewItem));
         row.Setters.Add(new Setter(ForegroundProperty, new DynamicResourceExtension("Text")));
         row.Setters.Add(new Setter(PaddingProperty, Settings.CompactRows ? new Thickness(2, 0, 2, 0) : new Thickness(2, 2, 2, 2)));
@@ -348,7 +348,8 @@ public sealed partial class MainWindow : NeonWindow
         var cts = p.Loading = new CancellationTokenSource();
         var tab = p.Current;
         focus ??= (p.List.SelectedItem as FileEntry)?.Name;
-        ApplyView(p);
+        // Columns are built again only when the tab's view differs, so their widths stay.
+        if (p.ShownView != tab.State.View) ApplyView(p);
         try
         {
             var list = await tab.Source.ListAsync(tab.State.Path, Settings.ShowHidden, Settings.ShowSystem, cts.Token);
@@ -827,6 +828,8 @@ public sealed partial class MainWindow : NeonWindow
         public List<FileEntry> Entries { get; set; } = [];
         public CancellationTokenSource? Loading { get; set; }
         public ViewerControl? QuickView { get; set; }
+        /// <summary>The view the list is built for.</summary>
+        public ViewMode? ShownView { get; set; }
 
         public IFileSource Source => Current.Source;
         public string Path => Current.State.Path;
