@@ -87,7 +87,7 @@ public sealed partial class MainWindow
     };
 
     /// <summary>Opens conn by its protocol and shows path in the panel; a failure is shown.</summary>
-    private async Task<bool> ConnectAsync(FilePanel p, RemoteConnection conn, string path)
+    private async Task ConnectAsync(FilePanel p, RemoteConnection conn, string path)
     {
         _status.Text = $"Verbinde mit {conn.Host} …";
         try
@@ -98,13 +98,11 @@ public sealed partial class MainWindow
                 : await FtpSource.ConnectAsync(conn, Trust(), timeout.Token);
             await GoAsync(p, source, string.IsNullOrWhiteSpace(path) ? "/" : path);
             _status.Text = "Verbunden: " + source.DisplayName;
-            return true;
         }
         catch (Exception ex)
         {
             _status.Text = "Verbindung fehlgeschlagen";
             MessageDialog.Show(this, "Verbinden", $"Verbindung zu {conn.Host} fehlgeschlagen:\n{ex.Message}", MessageBoxButton.OK, DialogIcon.Error);
-            return false;
         }
     }
 
@@ -112,7 +110,7 @@ public sealed partial class MainWindow
     /// sftp://, ftp://, ftps:// locations: the open connection, else the saved one of that scheme
     /// and host, else a new one for that host.
     /// </summary>
-    private async Task<bool> OpenRemoteUrlAsync(FilePanel p, Uri uri)
+    private async Task OpenRemoteUrlAsync(FilePanel p, Uri uri)
     {
         var path = Uri.UnescapeDataString(uri.AbsolutePath);
         var port = uri.Port > 0 ? uri.Port : 0;
@@ -123,14 +121,14 @@ public sealed partial class MainWindow
         if (open is not null)
         {
             await GoAsync(p, open, path);
-            return true;
+            return;
         }
         var conn = Settings.Connections.FirstOrDefault(Fits) ?? new RemoteConnection
         {
             Name = uri.Host, Host = uri.Host, Port = port, User = Uri.UnescapeDataString(uri.UserInfo),
             Protocol = uri.Scheme switch { "sftp" => RemoteProtocol.Sftp, "ftps" => RemoteProtocol.FtpsExplicit, _ => RemoteProtocol.Ftp },
         };
-        return await ConnectAsync(p, conn, path);
+        await ConnectAsync(p, conn, path);
     }
 
     /// <summary>The panel's place as the hotlist and the location resolver take it.</summary>

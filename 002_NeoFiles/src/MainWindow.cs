@@ -152,8 +152,7 @@ public sealed partial class MainWindow : NeonWindow
             foreach (var name in names)
             {
                 if (name == "-") { item.Items.Add(new Separator()); continue; }
-                var key = _keys.FirstOrDefault(k => string.Equals(k.Value, name, StringComparison.OrdinalIgnoreCase)).Key;
-                var sub = new MenuItem { Header = _commands[name].Caption, InputGestureText = key == default ? "" : KeyText(key) };
+                var sub = new MenuItem { Header = _commands[name].Caption };
                 sub.Click += (_, _) => RunCommand(name);
                 item.Items.Add(sub);
             }
@@ -172,20 +171,6 @@ public sealed partial class MainWindow : NeonWindow
         Top("Konfiguration", "cm_Settings", "cm_ButtonBar");
         Top("Hilfe", "cm_CheckUpdate");
         return menu;
-    }
-
-    private static string KeyText((Key Key, ModifierKeys Mods) k)
-    {
-        var parts = new List<string>();
-        if (k.Mods.HasFlag(ModifierKeys.Control)) parts.Add("Strg");
-        if (k.Mods.HasFlag(ModifierKeys.Alt)) parts.Add("Alt");
-        if (k.Mods.HasFlag(ModifierKeys.Shift)) parts.Add("Umschalt");
-        parts.Add(k.Key switch
-        {
-            Key.Add => "Num +", Key.Subtract => "Num -", Key.Multiply => "Num *", Key.Insert => "Einfg", Key.Delete => "Entf",
-            Key.Back => "Rücktaste", Key.Return => "Eingabe", _ => k.Key.ToString()
-        });
-        return string.Join("+", parts);
     }
 
     private void BuildPanel(FilePanel p)
@@ -416,11 +401,7 @@ public sealed partial class MainWindow : NeonWindow
         var marked = p.Marked;
         var files = p.Entries.Count(e => !e.IsDirectory);
         var dirs = p.Entries.Count(e => e.IsDirectory && !e.IsParent);
-        var text = $"{marked.Count} von {files + dirs} markiert · {SizeFormat.Short(marked.Where(e => !e.IsDirectory).Sum(e => e.Size))}";
-        if (p.Source is LocalSource && Path.GetPathRoot(p.Path) is { Length: > 0 } root)
-            try { text += $" · frei: {SizeFormat.Short(new DriveInfo(root).AvailableFreeSpace)}"; }
-            catch (Exception ex) when (ex is IOException or ArgumentException or UnauthorizedAccessException) { }
-        p.Status.Text = text;
+        p.Status.Text = $"{marked.Count} von {files + dirs} markiert · {SizeFormat.Short(marked.Where(e => !e.IsDirectory).Sum(e => e.Size))}";
     }
 
     private async Task ReloadBothAsync() => await Task.WhenAll(LoadAsync(_left), LoadAsync(_right));
@@ -475,25 +456,28 @@ public sealed partial class MainWindow : NeonWindow
     /// The one place that resolves a location to a source and folder: local or UNC folders,
     /// files (cursor on them), archives and paths inside them, and remote URLs.
     /// </summary>
-    private async Task<bool> OpenLocationAsync(FilePanel p, string location, string? focus = null)
+    private async Task OpenLocationAsync(FilePanel p, string location, string? focus = null)
     {
         location = location.Trim().Trim('"');
-        if (location.Length == 0) return false;
+        if (location.Length == 0) return;
         try
         {
             if (Uri.TryCreate(location, UriKind.Absolute, out var uri) && uri.Scheme is "ftp" or "ftps" or "sftp")
-                return await OpenRemoteUrlAsync(p, uri);
+            {
+                await OpenRemoteUrlAsync(p, uri);
+                return;
+            }
             if (Directory.Exists(location))
             {
                 await GoAsync(p, LocalSource.Instance, Path.GetFullPath(location), focus);
-                return true;
+                return;
             }
             if (File.Exists(location))
             {
                 if (ArchiveSource.IsArchiveFile(location) && focus is null)
                     await GoAsync(p, new ArchiveSource(location), Path.GetFullPath(location));
                 else await GoAsync(p, LocalSource.Instance, Path.GetDirectoryName(Path.GetFullPath(location))!, Path.GetFileName(location));
-                return true;
+                return;
             }
             // A path inside an archive: the longest prefix that is an archive file.
             for (var prefix = Path.GetDirectoryName(location); !string.IsNullOrEmpty(prefix); prefix = Path.GetDirectoryName(prefix))
@@ -508,7 +492,7 @@ public sealed partial class MainWindow : NeonWindow
                     .Any(e => e.IsDirectory && string.Equals(e.FullPath, inner, StringComparison.OrdinalIgnoreCase));
                 if (isFolder) await GoAsync(p, archive, inner, focus);
                 else await GoAsync(p, archive, parent, Path.GetFileName(inner));
-                return true;
+                return;
             }
             MessageDialog.Show(this, "Ort öffnen", $"„{location}“ wurde nicht gefunden.", MessageBoxButton.OK, DialogIcon.Warning);
         }
@@ -517,7 +501,6 @@ public sealed partial class MainWindow : NeonWindow
         {
             MessageDialog.Show(this, "Ort öffnen", ex.Message, MessageBoxButton.OK, DialogIcon.Error);
         }
-        return false;
     }
 
     /// <summary>Enter / double-click: folders and archives open in the panel, files start with the shell.</summary>

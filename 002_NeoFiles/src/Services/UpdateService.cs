@@ -44,11 +44,7 @@ public static class UpdateService
             File.Move(PendingPath, ExePath);
             Process.Start(new ProcessStartInfo(ExePath) { UseShellExecute = true });
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception)
-        {
-            // The old exe is put back so the program still starts.
-            if (!File.Exists(ExePath) && File.Exists(OldPath)) File.Move(OldPath, ExePath);
-        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception) { }
     }
 
     /// <summary>
@@ -71,8 +67,6 @@ public static class UpdateService
                     MessageBoxButton.YesNo, DialogIcon.Question) != MessageBoxResult.Yes) return;
 
             var data = await Http.GetByteArrayAsync(offer.DownloadUrl);
-            if (offer.Size > 0 && data.Length != offer.Size)
-                throw new InvalidDataException("Die Größe des Downloads stimmt nicht.");
             if (!Convert.ToHexString(SHA256.HashData(data)).Equals(offer.Sha256, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException("Die Prüfsumme des Downloads stimmt nicht.");
             if (data.Length > 4 && data[0] == (byte)'P' && data[1] == (byte)'K')
@@ -85,9 +79,7 @@ public static class UpdateService
                 using (var es = exe.Open()) es.CopyTo(ms);
                 data = ms.ToArray();
             }
-            var tmp = PendingPath + ".tmp";
-            await File.WriteAllBytesAsync(tmp, data);
-            File.Move(tmp, PendingPath, overwrite: true);
+            await File.WriteAllBytesAsync(PendingPath, data);
             if (!quiet) MessageDialog.Show(owner, "Update", $"Version {offer.Label} wird beim Beenden installiert.", MessageBoxButton.OK, DialogIcon.Info);
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException
