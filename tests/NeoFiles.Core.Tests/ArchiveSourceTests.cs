@@ -59,6 +59,24 @@ public class ArchiveSourceTests
     }
 
     [Fact]
+    public async Task NamelessGzEntryIsListedAndUnpackedUnderTheArchiveName()
+    {
+        using var t = new TempDir();
+        var file = t.File("daten.bin", "gepackte daten");
+        var archive = file + ".gz";
+        var entries = (await LocalSource.Instance.ListAsync(t.Path, true, true, default)).ToList();
+        await ArchiveWriter.PackAsync(LocalSource.Instance, entries, archive, new PackOptions { Format = PackFormat.GZip }, new OperationControl(), null);
+        using var src = new ArchiveSource(archive);
+
+        var entry = Assert.Single(await src.ListAsync(src.ArchivePath, false, false, default));
+        Assert.Equal(("daten.bin", false), (entry.Name, entry.IsDirectory));
+        var target = t.Dir("out");
+        var r = await TransferEngine.CopyAsync(src, [entry], LocalSource.Instance, target, false, null, null, null, new OperationControl(), null);
+        Assert.Equal(1, r.Files);
+        Assert.Equal("gepackte daten", File.ReadAllText(Path.Combine(target, "daten.bin")));
+    }
+
+    [Fact]
     public async Task FoldersThatExistOnlyInEntryPathsAreListed()
     {
         using var t = new TempDir();

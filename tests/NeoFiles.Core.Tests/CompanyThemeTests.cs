@@ -19,6 +19,7 @@ public class CompanyThemeTests
         Assert.Null(CompanyTheme.Parse("""{"company_id": "acme", "colors": {}}"""));
         Assert.Null(CompanyTheme.Parse("""{"version": 1, "colors": {}}"""));
         Assert.Throws<FormatException>(() => CompanyTheme.Parse("""{"version": 1, "company_id": "a", "colors": {"X": "#12"}}"""));
+        Assert.Throws<FormatException>(() => CompanyTheme.Parse("""{"version": 1, "company_id": "a", "colors": {"X": 12345678}}"""));
         Assert.ThrowsAny<JsonException>(() => CompanyTheme.Parse("{not json"));
 
         var feed = CompanyTheme.ParseFeed("""{"version": 4, "pack_url": "https://x/theme.zip", "sha256": "ab", "size": 1234}""");

@@ -131,14 +131,14 @@ public class ToolTests
     {
         using var t = new TempDir();
         var data = Enumerable.Range(0, 5000).Select(i => (byte)i).ToArray();
-        var file = Path.Combine(t.Path, "bild.png");
+        var file = Path.Combine(t.Path, "Grüße.png");
         File.WriteAllBytes(file, data);
         var encoded = Path.Combine(t.Path, "versand.b64");
 
         FileCodec.EncodeBase64(file, encoded);
         var decoded = FileCodec.DecodeBase64(encoded, t.Dir("out"));
 
-        Assert.Equal(Path.Combine(t.Path, "out", "bild.png"), decoded);
+        Assert.Equal(Path.Combine(t.Path, "out", "Grüße.png"), decoded);
         Assert.Equal(data, File.ReadAllBytes(decoded));
         Assert.All(File.ReadAllLines(encoded), l => Assert.True(l.Length <= 76));
     }

@@ -38,11 +38,10 @@ public sealed class ArchiveSource : IFileSource
         }
     }
 
-    private void Add(IEntry e)
-    {
-        if (e.Key is { Length: > 0 } key)
-            _entries[InnerKey(key)] = e;
-    }
+    private void Add(IEntry e) => _entries[InnerKey(KeyOf(e))] = e;
+
+    /// <summary>A .gz packed without a stored name holds its file under the archive's name without ".gz".</summary>
+    private string KeyOf(IEntry e) => e.Key is { Length: > 0 } key ? key : Path.GetFileNameWithoutExtension(ArchivePath);
 
     private string InnerKey(string key) => key.Replace('/', Separator).Replace('\\', Separator).Trim(Separator);
 
@@ -162,7 +161,7 @@ public sealed class ArchiveSource : IFileSource
                 using var reader = ReaderFactory.OpenReader(ArchivePath, new ReaderOptions());
                 while (reader.MoveToNextEntry())
                 {
-                    if (reader.Entry.Key is not { } key || InnerKey(key) != Inner(item.SourcePath)) continue;
+                    if (InnerKey(KeyOf(reader.Entry)) != Inner(item.SourcePath)) continue;
                     await using var es = reader.OpenEntryStream();
                     await es.CopyToAsync(fs, ct).ConfigureAwait(false);
                     break;

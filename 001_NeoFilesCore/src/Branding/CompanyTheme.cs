@@ -38,7 +38,8 @@ public static class CompanyTheme
             return null;
         var map = new Dictionary<string, uint>();
         foreach (var c in colors.EnumerateObject())
-            map[c.Name] = ParseColor(c.Value.GetString() ?? "");
+            map[c.Name] = c.Value.ValueKind == System.Text.Json.JsonValueKind.String
+                ? ParseColor(c.Value.GetString()!) : throw new FormatException("Ungültige Farbe: " + c.Value.GetRawText());
         return new CompanyThemeData { Version = version, CompanyId = id, CompanyName = Str(root, "company_name") ?? "", Colors = map };
     }
 

@@ -29,7 +29,7 @@ public sealed class FtpSource : IFileSource, IDisposable {
                 RemoteProtocol.FtpsImplicit => FtpEncryptionMode.Implicit,
                 _ => FtpEncryptionMode.None
             },
-            DataConnectionType = conn.Passive ? FtpDataConnectionType.PASV : FtpDataConnectionType.AutoPassive,
+            DataConnectionType = conn.Passive ? FtpDataConnectionType.PASV : FtpDataConnectionType.AutoActive,
             ConnectTimeout = 15000,
             ReadTimeout = 30000
         };

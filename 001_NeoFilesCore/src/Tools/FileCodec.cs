@@ -9,7 +9,7 @@ public static class FileCodec
     public static void EncodeBase64(string source, string target)
     {
         using var input = File.OpenRead(source);
-        using var sw = new StreamWriter(target, false, Encoding.ASCII);
+        using var sw = new StreamWriter(target, false, new UTF8Encoding(false));
         sw.WriteLine("MIME-Version: 1.0");
         sw.WriteLine($"Content-Type: application/octet-stream; name=\"{Path.GetFileName(source)}\"");
         sw.WriteLine("Content-Transfer-Encoding: base64");
