@@ -100,10 +100,16 @@ public sealed partial class MainWindow
             return result;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or NotSupportedException or InvalidOperationException
-            or ArgumentException or FluentFTP.Exceptions.FtpException or Renci.SshNet.Common.SshException)
+            or ArgumentException or FluentFTP.Exceptions.FtpException or Renci.SshNet.Common.SshException
+            or SharpCompress.Common.SharpCompressException)
         {
             _status.Text = title + ": Fehler";
             MessageDialog.Show(this, title, ex.Message, MessageBoxButton.OK, DialogIcon.Error);
+            return null;
+        }
+        catch (OperationCanceledException)
+        {
+            _status.Text = title + " abgebrochen";
             return null;
         }
         finally
@@ -225,6 +231,8 @@ public sealed partial class MainWindow
             var text = entries.Count == 1 ? $"„{entries[0].Name}“" : $"{entries.Count} Elemente";
             if (InputDialog.Show(this, title, $"{text} {(move ? "verschieben" : "kopieren")} nach:", target) is not { } chosen) return;
             target = chosen.Trim();
+            // An empty target would be taken relative to the program's working folder.
+            if (target.Length == 0) return;
         }
         var source = p.Source;
         await RunOperationAsync(title, (ctl, progress) =>
@@ -260,6 +268,12 @@ public sealed partial class MainWindow
         var p = Active;
         var entries = p.Selection;
         if (entries.Count == 0) return;
+        // Result lists delete their local files; only an archive cannot be written.
+        if (p.Source is ArchiveSource)
+        {
+            MessageDialog.Show(this, "Löschen", "Im Archiv kann nicht gelöscht werden.", MessageBoxButton.OK, DialogIcon.Warning);
+            return;
+        }
         var recycle = p.Source.IsLocal && Settings.DeleteToRecycleBin && !now;
         if (Settings.ConfirmDelete)
         {

@@ -16,7 +16,7 @@ public sealed partial class MainWindow
     private void RegisterRemoteCommands()
     {
         Cmd("cm_Search", "Suchen …", () => new SearchWindow(this, LocalFolder(Active)) { Owner = this }.Show(), Key.F7, ModifierKeys.Alt);
-        Cmd("cm_Duplicates", "Doppelte Dateien …", () => new DuplicatesWindow(this, LocalFolder(Active)) { Owner = this }.Show());
+        Cmd("cm_Duplicates", "Doppelte Dateien …", () => ShowThenReload(new DuplicatesWindow(this, LocalFolder(Active))));
         Cmd("cm_Connect", "FTP/SFTP verbinden …", () => Connect(false), Key.F, ModifierKeys.Control);
         Cmd("cm_NewConnection", "Neue Verbindung …", () => Connect(true));
         Cmd("cm_Disconnect", "Trennen", async () =>
@@ -92,10 +92,10 @@ public sealed partial class MainWindow
         _status.Text = $"Verbinde mit {conn.Host} …";
         try
         {
-            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+            // The connectors time out by themselves; the trust questions may take the user longer.
             IFileSource source = conn.Protocol == RemoteProtocol.Sftp
-                ? await SftpSource.ConnectAsync(conn, Trust(), timeout.Token)
-                : await FtpSource.ConnectAsync(conn, Trust(), timeout.Token);
+                ? await SftpSource.ConnectAsync(conn, Trust(), default)
+                : await FtpSource.ConnectAsync(conn, Trust(), default);
             await GoAsync(p, source, string.IsNullOrWhiteSpace(path) ? "/" : path);
             _status.Text = "Verbunden: " + source.DisplayName;
         }

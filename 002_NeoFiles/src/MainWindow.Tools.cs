@@ -26,8 +26,7 @@ public sealed partial class MainWindow
         Cmd("cm_Encode", "Kodieren (MIME/Base64)", Encode);
         Cmd("cm_Decode", "Dekodieren (MIME/Base64)", Decode);
         Cmd("cm_CompareFiles", "Dateien vergleichen", CompareFiles);
-        Cmd("cm_Sync", "Ordner synchronisieren", () =>
-            new SyncWindow(LocalFolder(_left), LocalFolder(_right)) { Owner = this }.Show());
+        Cmd("cm_Sync", "Ordner synchronisieren", () => ShowThenReload(new SyncWindow(LocalFolder(_left), LocalFolder(_right))));
         Cmd("cm_MultiRename", "Mehrfach-Umbenennen …", MultiRenameFiles, Key.M, ModifierKeys.Control);
         Cmd("cm_BranchView", "Zweigansicht", async () =>
         {
@@ -35,6 +34,14 @@ public sealed partial class MainWindow
             if (p.Source is not LocalSource) return;
             await GoAsync(p, ListSource.Branch(p.Path, Settings.ShowHidden, Settings.ShowSystem), p.Path);
         }, Key.B, ModifierKeys.Control);
+    }
+
+    /// <summary>A tool window that changes files; both panels are read again when it closes.</summary>
+    private void ShowThenReload(Window window)
+    {
+        window.Owner = this;
+        window.Closed += async (_, _) => await ReloadBothAsync();
+        window.Show();
     }
 
     /// <summary>The file under the cursor when it is a file on disk.</summary>

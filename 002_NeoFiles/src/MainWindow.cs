@@ -349,12 +349,15 @@ public sealed partial class MainWindow : NeonWindow
             if (p == Active && p.List.IsKeyboardFocusWithin)
                 _ = Dispatcher.BeginInvoke(() => FocusCursor(p), System.Windows.Threading.DispatcherPriority.Loaded);
             if (tab.State.View == ViewMode.Thumbnails) LoadThumbnails(list, cts.Token);
+            UpdateStatus(p);
         }
         catch (OperationCanceledException) { return; }
         catch (Exception ex)
         {
-            p.Entries = [];
-            p.List.ItemsSource = null;
+            // ".." stays, so the user can leave a folder that cannot be listed.
+            p.Entries = tab.Source.GetParent(tab.State.Path) is { } parent ? [FileEntry.Parent(parent)] : [];
+            p.List.ItemsSource = p.Entries;
+            p.List.SelectedItem = p.Entries.FirstOrDefault();
             p.Status.Text = "⚠ " + ex.Message;
         }
         p.Title.Text = tab.Source switch
@@ -366,7 +369,6 @@ public sealed partial class MainWindow : NeonWindow
         };
         UpdateTabHeader(tab);
         if (p == Active) _commandPrompt.Text = tab.State.Path + ">";
-        UpdateStatus(p);
     }
 
     private static readonly string[] ImageExtensions = ["jpg", "jpeg", "png", "gif", "bmp", "tif", "tiff", "ico", "webp"];
@@ -497,7 +499,7 @@ public sealed partial class MainWindow : NeonWindow
             MessageDialog.Show(this, "Ort öffnen", $"„{location}“ wurde nicht gefunden.", MessageBoxButton.OK, DialogIcon.Warning);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException
-            or InvalidOperationException or SharpCompress.Common.ArchiveException)
+            or InvalidOperationException or SharpCompress.Common.SharpCompressException)
         {
             MessageDialog.Show(this, "Ort öffnen", ex.Message, MessageBoxButton.OK, DialogIcon.Error);
         }
@@ -667,7 +669,8 @@ public sealed partial class MainWindow : NeonWindow
     {
         Cmd("cm_Open", "Öffnen", () => Open(Active), Key.Return);
         Cmd("cm_GoParent", "Übergeordneter Ordner", () => GoParent(Active), Key.Back);
-        Cmd("cm_SwitchPanel", "Panel wechseln", () => { SetActive(!_rightActive); FocusCursor(Active); }, Key.Tab);
+        // The panel that shows the quick view has no list to switch to.
+        Cmd("cm_SwitchPanel", "Panel wechseln", () => { if (Other.QuickView is null) SetActive(!_rightActive); FocusCursor(Active); }, Key.Tab);
         Cmd("cm_Mark", "Markieren und weiter", () =>
         {
             if (Active.Focused is { } e) e.IsMarked = !e.IsMarked;

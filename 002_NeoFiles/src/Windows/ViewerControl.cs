@@ -55,6 +55,7 @@ public sealed class ViewerControl : Border
             HorizontalContentAlignment = HorizontalAlignment.Left,
         };
         _text.SetResourceReference(BackgroundProperty, "Bg0");
+        _text.SetResourceReference(Control.ForegroundProperty, "Text");
         _lines = new ListBox
         {
             BorderThickness = new Thickness(0),
