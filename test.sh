@@ -14,4 +14,6 @@ if [ "$(id -u)" = 0 ]; then
   id neofiles >/dev/null 2>&1 || useradd -m -s /bin/bash neofiles
   echo 'neofiles:neofiles-test' | chpasswd
 fi
-dotnet test NeoFiles.sln
+# dotnet test builds only the test project and what it references, so the WPF program is built first.
+dotnet build NeoFiles.sln
+dotnet test NeoFiles.sln --no-build
