@@ -268,7 +268,7 @@ public sealed partial class MainWindow
         var p = Active;
         var entries = p.Selection;
         if (entries.Count == 0) return;
-        // Result lists delete their local files; only an archive cannot be written.
+        // Result lists delete their local files; an archive cannot delete its entries.
         if (p.Source is ArchiveSource)
         {
             MessageDialog.Show(this, "Löschen", "Im Archiv kann nicht gelöscht werden.", MessageBoxButton.OK, DialogIcon.Warning);
