@@ -1,6 +1,8 @@
 using System.Globalization;
 using NeoFiles.Core.IO;
 using NeoFiles.Core.Model;
+using NeoFiles.Core.Ops;
+using NeoFiles.Core.Search;
 
 namespace NeoFiles.Core.Tests;
 
@@ -85,6 +87,15 @@ public class ListingTests
         var listed = await fixedList.ListAsync("", false, false, default);
         Assert.Equal(["a.txt", "c.txt"], listed.Select(e => e.Name).Order());
         Assert.False(fixedList.CanWrite);
+
+        // A folder link among search hits is deleted as the link, not through its target.
+        t.File("target/inner.txt");
+        Directory.CreateSymbolicLink(Path.Combine(t.Path, "link"), Path.Combine(t.Path, "target"));
+        var hits = await Hits.Of(new SearchOptions { Roots = [t.Path], NamePattern = "link" });
+        var links = ListSource.Fixed("Suche", t.Path, hits);
+        await TransferEngine.DeleteAsync(links, await links.ListAsync("", false, false, default), null, new OperationControl(), null);
+        Assert.False(Directory.Exists(Path.Combine(t.Path, "link")));
+        Assert.True(File.Exists(Path.Combine(t.Path, "target", "inner.txt")));
     }
 
     [Fact]

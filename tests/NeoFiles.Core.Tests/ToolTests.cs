@@ -66,6 +66,12 @@ public class ToolTests
 
         await Assert.ThrowsAsync<IOException>(() => Pack(t, "none.gz", PackFormat.GZip, from: "empty"));
         Assert.False(File.Exists(Path.Combine(t.Path, "none.gz")));
+
+        // GZ packs only the first file, so only that one is moved.
+        t.File("two/a.txt");
+        t.File("two/b.txt");
+        await Pack(t, "two.gz", PackFormat.GZip, move: true, from: "two");
+        Assert.Single(Directory.GetFiles(Path.Combine(t.Path, "two")));
     }
 
     [Fact]
@@ -161,6 +167,12 @@ public class ToolTests
         Assert.Equal(DiffKind.Changed, TextDiff.Compare(["Hallo Welt"], ["hallo  welt"]).Single().Kind);
         Assert.Equal(DiffKind.Changed, TextDiff.Compare(["Hallo Welt"], ["hallo  welt"], ignoreCase: true).Single().Kind);
         Assert.Equal(DiffKind.Same, TextDiff.Compare(["Hallo Welt"], ["hallo  welt"], ignoreCase: true, ignoreWhitespace: true).Single().Kind);
+
+        // Lines only added: the result is plain inserts, without Myers' per-round snapshots.
+        var before = GC.GetAllocatedBytesForCurrentThread();
+        var added = TextDiff.Compare(["a"], ["a", .. Enumerable.Range(0, 5000).Select(i => "z" + i)]);
+        Assert.True(GC.GetAllocatedBytesForCurrentThread() - before < 20_000_000);
+        Assert.Equal(5000, added.Count(r => r.Kind == DiffKind.Inserted));
     }
 
     [Fact]

@@ -67,8 +67,8 @@ public static class ArchiveWriter
             {
                 if (options.Format == PackFormat.GZip)
                 {
-                    // GZ compresses one stream, so only the first file is packed. With no file at
-                    // all, this throws.
+                    // GZ compresses one stream, so only the first file is packed, and only it is
+                    // moved. With no file at all, this throws.
                     var first = items.FirstOrDefault(i => !i.IsDirectory)
                         ?? throw new IOException("GZ kann nur eine einzelne Datei enthalten.");
                     await using var dst = File.Create(temp);
@@ -76,6 +76,7 @@ public static class ArchiveWriter
                     await using var src = await source.OpenReadAsync(first, ct).ConfigureAwait(false);
                     await CopyAsync(src, gz, tracker, ctl).ConfigureAwait(false);
                     result.Files = 1;
+                    items = [first];
                 }
                 else if (options.Format == PackFormat.Zip)
                 {
@@ -97,7 +98,7 @@ public static class ArchiveWriter
                         var entry = zip.CreateEntry(name, options.Level);
                         // ZIP timestamps only cover the years 1980 to 2107. Outside that range the
                         // entry keeps its default time.
-                        if (it.Modified.Year > 1980 && it.Modified.Year < 2108) entry.LastWriteTime = it.Modified;
+                        if (it.Modified.Year >= 1980 && it.Modified.Year < 2108) entry.LastWriteTime = it.Modified;
                         // Each entry stream is disposed before the next entry is created, because
                         // a ZIP archive in create mode allows one open entry at a time.
                         await using var es = entry.Open();

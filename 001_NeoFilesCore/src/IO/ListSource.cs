@@ -16,8 +16,8 @@ public sealed class ListSource : IFileSource
         Title = title;
         Home = home;
         // The provider is called on every listing. Fixed drops entries whose path no longer
-        // exists. It copies only name, path, type, size, date, attributes and RelativeDirectory,
-        // so Created, link data and Tag start empty.
+        // exists. It copies only name, path, type, size, date, attributes, IsLink and
+        // RelativeDirectory, so Created, LinkTarget and Tag start empty.
         _provider = provider;
     }
 
@@ -33,7 +33,7 @@ public sealed class ListSource : IFileSource
     public static ListSource Fixed(string title, string home, IReadOnlyList<FileEntry> entries)
         => new(title, home, _ => entries.Where(e => File.Exists(e.FullPath) || Directory.Exists(e.FullPath))
             .Select(e => new FileEntry(e.Name, e.FullPath, e.IsDirectory, e.Size, e.Modified, e.Attributes)
-                { RelativeDirectory = e.RelativeDirectory,
+                { RelativeDirectory = e.RelativeDirectory, IsLink = e.IsLink,
                   DisplayName = e.RelativeDirectory is { } rel ? Path.Combine(rel, e.Name) : e.FullPath }).ToList());
 
     public string Title { get; }

@@ -112,12 +112,18 @@ public sealed class FtpSource : IFileSource, IDisposable {
         var temp = Path.Combine(Path.GetTempPath(), "neofiles-" + Guid.NewGuid().ToString("N"));
 
         // The download runs under the lock, but the returned stream reads only the local copy.
-        // Callers can hold it open while other FTP calls proceed.
-        await Locked(async () => {
-            await using var fs = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None, 65536, FileOptions.Asynchronous);
-            var ok = await _client.DownloadStream(fs, item.SourcePath, 0, null, ct).ConfigureAwait(false);
-            if (!ok) throw new System.IO.IOException("Download fehlgeschlagen: " + item.SourcePath);
-        }, ct).ConfigureAwait(false);
+        // Callers can hold it open while other FTP calls proceed. A failed download removes its
+        // partial copy.
+        try {
+            await Locked(async () => {
+                await using var fs = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None, 65536, FileOptions.Asynchronous);
+                var ok = await _client.DownloadStream(fs, item.SourcePath, 0, null, ct).ConfigureAwait(false);
+                if (!ok) throw new System.IO.IOException("Download fehlgeschlagen: " + item.SourcePath);
+            }, ct).ConfigureAwait(false);
+        } catch {
+            File.Delete(temp);
+            throw;
+        }
 
         // DeleteOnClose removes the temporary copy once the caller disposes the stream.
         return new FileStream(temp, FileMode.Open, FileAccess.Read, FileShare.Read, 65536,

@@ -114,7 +114,7 @@ public static class FileSearch
     private static FileEntry WithRel(FileEntry e, string root)
     {
         var rel = Path.GetDirectoryName(e.FullPath) ?? "";
-        return new FileEntry(e.Name, e.FullPath, e.IsDirectory, e.Size, e.Modified, e.Attributes) { RelativeDirectory = rel };
+        return new FileEntry(e.Name, e.FullPath, e.IsDirectory, e.Size, e.Modified, e.Attributes) { RelativeDirectory = rel, IsLink = e.IsLink };
     }
 
     /// <summary>

@@ -140,7 +140,7 @@ public static class Checksums
                 var full = Path.Combine(baseDir, rel);
                 tr.Current = rel;
                 tr.Report();
-                if (!File.Exists(full)) { results.Add(new VerifyResult(rel, false, "Datei fehlt")); continue; }
+                if (!File.Exists(full)) { results.Add(new VerifyResult(rel, false, "Datei fehlt")); tr.FilesDone++; continue; }
                 // No byte callback is passed, so progress moves only between files.
                 var actual = Compute(full, kind, ctl);
                 results.Add(string.Equals(actual, expected, StringComparison.OrdinalIgnoreCase)

@@ -66,9 +66,9 @@ public static class TextDiff
     {
         int n = a.Length, m = b.Length, max = n + m;
         if (max == 0) return new List<int>();
-        // Each round snapshots 2*max+2 ints, so memory grows with max squared. Above max 20000
-        // this returns the full replacement instead.
-        if ((long)max * max > 400_000_000L && n > 0 && m > 0)
+        // Each round snapshots 2*max+2 ints, so memory grows with max squared. Above max 20000,
+        // or when one side is empty, this returns the full replacement instead.
+        if ((long)max * max > 400_000_000L || n == 0 || m == 0)
         {
             // Fallback: vollständige Ersetzung (gültiges Ergebnis, nur nicht minimal)
             var r = new List<int>(); r.AddRange(Enumerable.Repeat(-1, n)); r.AddRange(Enumerable.Repeat(1, m)); return r;
