@@ -33,6 +33,7 @@ public sealed class ViewerControl : Border
     private readonly ListBox _lines;
     private readonly Grid _host = new();
     private CancellationTokenSource? _cts;
+    private RoutedEventHandler? _closeMedia;
 
     public string Info { get; private set; } = "";
     public event EventHandler? InfoChanged;
@@ -90,6 +91,7 @@ public sealed class ViewerControl : Border
     public void ShowMessage(string message)
     {
         _cts?.Cancel();
+        ReleaseRows();
         _host.Children.Clear();
         var block = new TextBlock
         {
@@ -149,6 +151,7 @@ public sealed class ViewerControl : Border
         _cts = new CancellationTokenSource();
         FilePath = path;
         Mode = mode;
+        ReleaseRows();
         _host.Children.Clear();
         try
         {
@@ -178,10 +181,21 @@ public sealed class ViewerControl : Border
         catch (Exception ex)
         {
             // Only errors raised synchronously land here, such as an unreadable file or an
-            // undecodable image; failures of the background line index do not.
+            // undecodable image; failures of the background line index are shown by ShowText.
             ShowMessage("Datei kann nicht angezeigt werden:\n" + ex.Message);
             SetInfo("");
         }
+    }
+
+    /// <summary>
+    /// Closes the file that the text or hex rows of the previous view read from. The list lets go
+    /// of them first, so no row is read again after that.
+    /// </summary>
+    private void ReleaseRows()
+    {
+        var rows = _lines.ItemsSource as IDisposable;
+        _lines.ItemsSource = null;
+        rows?.Dispose();
     }
 
     private void SetInfo(string info)
@@ -242,9 +256,15 @@ public sealed class ViewerControl : Border
         // changes together with its Reset notification.
         Task.Run(() => rows.BuildIndex(cts.Token, n =>
             Dispatcher.BeginInvoke(() => { if (!cts.IsCancellationRequested) rows.Publish(); })), cts.Token)
-            .ContinueWith(_ => Dispatcher.BeginInvoke(() =>
+            .ContinueWith(t => Dispatcher.BeginInvoke(() =>
             {
                 if (cts.IsCancellationRequested) return;
+                if (t.Exception is { } ex)
+                {
+                    ShowMessage("Datei kann nicht angezeigt werden:\n" + ex.InnerException!.Message);
+                    SetInfo("");
+                    return;
+                }
                 rows.Publish();
                 SetInfo($"Text · {enc.WebName.ToUpperInvariant()} · {rows.Count:N0} Zeilen · " +
                         $"{SizeFormat.Short(length)}{(rows.Truncated ? " (gekürzt)" : "")}");
@@ -256,7 +276,7 @@ public sealed class ViewerControl : Border
     /// offset, with 0 first; line i spans _offsets[i] to _offsets[i + 1], and the last line runs to
     /// the file length.
     /// </summary>
-    private sealed class TextRows : IList, INotifyCollectionChanged
+    private sealed class TextRows : IList, INotifyCollectionChanged, IDisposable
     {
         private readonly string _path;
         private readonly Encoding _enc;
@@ -284,9 +304,12 @@ public sealed class ViewerControl : Border
             var buf = new byte[1 << 20];
             long pos = 0;
             int n, tick = 0;
-            // UnicodeEncoding means UTF-16, where the next line starts 2 bytes past the 0x0A: a
-            // line feed at byte 10 gives offset 12 instead of 11.
+            // UnicodeEncoding means UTF-16. Little-endian puts the 0x0A byte first, at an even
+            // offset, and the next line starts 2 bytes past it: a line feed at byte 10 gives offset
+            // 12. Big-endian (code page 1201) puts it second, at an odd offset, 1 byte before the
+            // next line.
             bool utf16 = _enc is UnicodeEncoding;
+            int lfParity = utf16 && _enc.CodePage == 1201 ? 1 : 0;
             // Offsets of one chunk are gathered outside the lock, so the row indexer is blocked
             // only for the AddRange.
             var local = new List<long>();
@@ -297,10 +320,10 @@ public sealed class ViewerControl : Border
                 for (int i = 0; i < n; i++)
                 {
                     if (buf[i] == 0x0A
-                        // In UTF-16 a 0x0A byte at an odd offset belongs to another
-                        // code unit; only even-aligned line feeds end a line.
-                        && (!utf16 || ((pos + i) & 1) == 0))
-                        local.Add(pos + i + (utf16 ? 2 : 1));
+                        // In UTF-16 a 0x0A byte at the other parity belongs to another
+                        // code unit; only aligned line feeds end a line.
+                        && (!utf16 || ((pos + i) & 1) == lfParity))
+                        local.Add(pos + i + (utf16 ? 2 - lfParity : 1));
                 }
                 pos += n;
                 lock (_offsets)
@@ -375,6 +398,8 @@ public sealed class ViewerControl : Border
         {
             for (int i = 0; i < Count; i++) yield return this[i];
         }
+
+        public void Dispose() => _fs?.Dispose();
     }
 
     /// <summary>
@@ -382,7 +407,7 @@ public sealed class ViewerControl : Border
     /// holds an 8-digit hex offset, 16 byte values with an extra gap after the eighth, then
     /// printable ASCII 32–126 with '·' for other bytes.
     /// </summary>
-    private sealed class HexRows : IList
+    private sealed class HexRows : IList, IDisposable
     {
         private readonly string _path;
         private readonly long _length;
@@ -439,6 +464,8 @@ public sealed class ViewerControl : Border
         {
             for (int i = 0; i < Count; i++) yield return this[i];
         }
+
+        public void Dispose() => _fs?.Dispose();
     }
 
     private void ShowHex(string path, long length)
@@ -508,7 +535,9 @@ public sealed class ViewerControl : Border
         dock.Children.Add(bar);
         dock.Children.Add(media);
         _host.Children.Add(dock);
-        Unloaded += (_, _) => media.Close();
+        // One handler for the media shown now; the one of an earlier file is removed.
+        Unloaded -= _closeMedia;
+        Unloaded += _closeMedia = (_, _) => media.Close();
         SetInfo("Medien · " + Path.GetFileName(path));
     }
 
@@ -549,12 +578,21 @@ public sealed class ViewerControl : Border
                 if (rows[idx] is string s && s.Contains(text, comp))
                 {
                     _lines.SelectedIndex = idx;
-                    _lines.ScrollIntoView(rows[idx]);
+                    // The rows have no IndexOf, so ScrollIntoView cannot find a row: the list's
+                    // scroll viewer, which counts in rows here, is moved to it instead.
+                    ScrollViewerOf(_lines)?.ScrollToVerticalOffset(idx);
                     return true;
                 }
             }
         }
         return false;
+    }
+
+    private static ScrollViewer? ScrollViewerOf(DependencyObject d)
+    {
+        for (int i = 0; i < VisualTreeHelper.GetChildrenCount(d); i++)
+            if (VisualTreeHelper.GetChild(d, i) is var child && (child as ScrollViewer ?? ScrollViewerOf(child)) is { } sv) return sv;
+        return null;
     }
 
     public string SelectedText
