@@ -53,8 +53,9 @@ public sealed class PackDialog : FormDialog
                 // Endung passend zur Wahl
                 string p = path.Text;
                 // ".tar.gz" must be tested before ".gz" and ".tar", so the double extension is
-                // removed whole. Only one extension is stripped.
-                foreach (string ext in new[] { ".tar.gz", ".zip", ".tar", ".gz" })
+                // removed whole. Only one extension is stripped, together with the source
+                // extension that GZ puts back (see below).
+                foreach (string ext in new[] { ".tar.gz", ".zip", ".tar", Path.GetExtension(entries[0].Name) + ".gz", ".gz" })
                     if (p.EndsWith(ext, StringComparison.OrdinalIgnoreCase)) { p = p[..^ext.Length]; break; }
                 // For GZ the source file's own extension is put back before the archive extension,
                 // so the name still shows the original type. entries[0] is the only entry here,

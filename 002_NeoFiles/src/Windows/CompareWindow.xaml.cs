@@ -28,6 +28,10 @@ public sealed class CompareWindow : ToolWindow
     private readonly TextBlock _status;
     private readonly CheckBox _ignoreCase, _ignoreWs;
     private List<Row> _rows = [];
+    /// <summary>
+    /// Counts the runs, so a run that ends after a newer one has started drops its result.
+    /// </summary>
+    private int _run;
 
     public CompareWindow(string a, string b) : base("Dateien vergleichen", 1250, 820)
     {
@@ -148,6 +152,7 @@ public sealed class CompareWindow : ToolWindow
 
     private async void Run()
     {
+        var run = ++_run;
         _status.Text = "Vergleiche …";
         try
         {
@@ -178,6 +183,7 @@ public sealed class CompareWindow : ToolWindow
                 var lb = File.ReadAllLines(_b, TextEncodingDetector.Detect(File.ReadAllBytes(_b).AsSpan(0, (int)Math.Min(65536, new FileInfo(_b).Length))));
                 return TextDiff.Compare(la, lb, ic, iw);
             });
+            if (run != _run) return;
             _rows = diff.Select(d => new Row { Line = d }).ToList();
             _list.ItemsSource = _rows;
             var blocks = CountBlocks();

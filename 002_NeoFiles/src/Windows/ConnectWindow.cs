@@ -48,8 +48,9 @@ public sealed class ConnectWindow : FormDialog
         {
             if (_current == null) return;
             // Writes the form into the current entry first, so the copy takes the values as
-            // currently typed rather than the last stored ones.
-            Save(silent: false);
+            // currently typed rather than the last stored ones. A form that does not save makes
+            // no copy.
+            if (!Save(silent: false)) return;
             var copy = new RemoteConnection
             {
                 Name = _current.Name + " (Kopie)", Protocol = _current.Protocol, Host = _current.Host, Port = _current.Port,

@@ -203,6 +203,7 @@ public sealed class MultiRenameWindow : ToolWindow
     private void Undo()
     {
         if (_undo is null) return;
+        bool undone = false;
         try
         {
             MultiRename.Undo(_undo);
@@ -214,7 +215,7 @@ public sealed class MultiRenameWindow : ToolWindow
                 if (map.TryGetValue(cur.FullPath, out var path))
                     _entries[i] = new FileEntry(Path.GetFileName(path), path, cur.IsDirectory, cur.Size, cur.Modified, cur.Attributes);
             }
-            _status.Text = "Rückgängig gemacht";
+            undone = true;
         }
         catch (Exception ex)
         {
@@ -223,7 +224,9 @@ public sealed class MultiRenameWindow : ToolWindow
         // The undo list is cleared even if Undo threw, so each run can be undone at most once.
         _undo = null;
         _undoButton.IsEnabled = false;
+        // Update overwrites _status.Text, so the undo note is set after it.
         Update();
+        if (undone) _status.Text = "Rückgängig gemacht";
     }
 
     /// <summary>

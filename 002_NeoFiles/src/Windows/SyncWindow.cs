@@ -13,7 +13,7 @@ namespace NeoFiles.Windows;
 public sealed class SyncWindow : ToolWindow
 {
     /// <summary>
-    /// These are plain boxes: the folders and mask are read only when Compare or Synchronize runs.
+    /// These are plain boxes: the folders and mask are read only when Compare runs.
     /// </summary>
     private readonly TextBox _left, _right, _mask;
     private readonly CheckBox _sub, _content, _ignoreDate, _hours, _asym;
@@ -26,6 +26,10 @@ public sealed class SyncWindow : ToolWindow
     /// action set on a row is stored here too, even for rows the filters hide.
     /// </summary>
     private List<SyncItem> _items = [];
+    /// <summary>
+    /// The folders that _items were compared in; Synchronize works on these, not on the boxes.
+    /// </summary>
+    private (string Left, string Right) _folders = ("", "");
     /// <summary>
     /// Set only while Synchronize runs, so the cancel button does nothing at other times.
     /// </summary>
@@ -113,10 +117,11 @@ public sealed class SyncWindow : ToolWindow
     {
         if (!Directory.Exists(_left.Text) || !Directory.Exists(_right.Text)) { _status.Text = "Bitte zwei vorhandene Ordner angeben."; return; }
         _status.Text = "Vergleiche …";
+        var folders = (_left.Text, _right.Text);
         try
         {
             // Replaces the whole list, so actions picked after an earlier compare are discarded.
-            _items = await DirectoryCompare.CompareAsync(_left.Text, _right.Text, new SyncOptions
+            _items = await DirectoryCompare.CompareAsync(folders.Item1, folders.Item2, new SyncOptions
             {
                 Recursive = _sub.IsChecked == true,
                 CompareContent = _content.IsChecked == true,
@@ -125,6 +130,7 @@ public sealed class SyncWindow : ToolWindow
                 Asymmetric = _asym.IsChecked == true,
                 Mask = _mask.Text
             }, new Progress<string>(s => _status.Text = s));
+            _folders = folders;
             Fill();
         }
         catch (Exception ex) { _status.Text = "⚠ " + ex.Message; }
@@ -188,7 +194,7 @@ public sealed class SyncWindow : ToolWindow
         using var ctl = new OperationControl();
         _ctl = ctl;
         _progress.Visibility = Visibility.Visible;
-        var result = await DirectoryCompare.ExecuteAsync(_left.Text, _right.Text, _items, ctl,
+        var result = await DirectoryCompare.ExecuteAsync(_folders.Left, _folders.Right, _items, ctl,
             new Progress<OperationProgress>(p =>
             {
                 // Runs on the UI thread because the Progress was created there.
