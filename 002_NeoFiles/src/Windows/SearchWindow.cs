@@ -192,42 +192,36 @@ public sealed class SearchWindow : ToolWindow
         var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(200) };
         timer.Tick += (_, _) => _status.Text = $"{_results.Count:N0} Treffer · durchsuche {current}";
         timer.Start();
-        // Declared outside the try, so a cancelled or failed search still adds the hits it holds.
-        var batch = new List<FileEntry>();
         try
         {
             // Progress is created on the UI thread, so its callback updates current there. The
             // timer shows that value every 200 ms instead of once per path.
             var channel = FileSearch.Start(opt, new Progress<string>(p => current = p), token);
+            var batch = new List<FileEntry>();
             var lastFlush = DateTime.Now;
             // Hits are collected in a batch and added to the list at most about every 150 ms,
             // which limits UI updates. The time check runs only when a hit arrives, so the tail
             // waits for the next hit or for the end of the stream.
-            await foreach (var item in channel.ReadAllAsync(token))
+            try
             {
-                batch.Add(item);
-                if ((DateTime.Now - lastFlush).TotalMilliseconds > 150)
+                await foreach (var item in channel.ReadAllAsync(token))
                 {
-                    foreach (var x in batch) _results.Add(x);
-                    batch.Clear();
-                    lastFlush = DateTime.Now;
+                    batch.Add(item);
+                    if ((DateTime.Now - lastFlush).TotalMilliseconds > 150)
+                    {
+                        foreach (var x in batch) _results.Add(x);
+                        batch.Clear();
+                        lastFlush = DateTime.Now;
+                    }
                 }
             }
-
-            // This flushes whatever the last batch still holds after the stream ends normally.
-            foreach (var x in batch) _results.Add(x);
+            // This flushes whatever the last batch still holds, however the stream ends: normally,
+            // cancelled or failed, before the status below or in the catches counts the hits.
+            finally { foreach (var x in batch) _results.Add(x); }
             _status.Text = $"Fertig: {_results.Count:N0} Treffer in {(DateTime.Now - start).TotalSeconds:0.0} s";
         }
-        catch (OperationCanceledException)
-        {
-            foreach (var x in batch) _results.Add(x);
-            _status.Text = $"Abgebrochen – {_results.Count:N0} Treffer";
-        }
-        catch (Exception ex)
-        {
-            foreach (var x in batch) _results.Add(x);
-            _status.Text = "⚠ " + ex.Message;
-        }
+        catch (OperationCanceledException) { _status.Text = $"Abgebrochen – {_results.Count:N0} Treffer"; }
+        catch (Exception ex) { _status.Text = "⚠ " + ex.Message; }
         finally
         {
             // These run on every exit path, including cancellation and errors.
