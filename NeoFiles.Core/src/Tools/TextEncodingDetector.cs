@@ -59,15 +59,15 @@ public static class TextEncodingDetector
         if (n == 0) return false;
         // UTF-16 mit BOM enthält absichtlich NUL-Bytes
         if (data.Length >= 2 && ((data[0] == 0xFF && data[1] == 0xFE) || (data[0] == 0xFE && data[1] == 0xFF))) return false;
-        int ct = 0;
+        int controls = 0;
         for (int i = 0; i < n; i++)
         {
             byte b = data[i];
             if (b == 0) return true;
             // Tab, LF, VT, FF, CR and ESC are not counted. More than 5% control bytes means
             // binary, for example over 409 in 8192.
-            if (b < 0x08 || (b > 0x0D && b < 0x20 && b != 0x1B)) ct++;
+            if (b < 0x08 || (b > 0x0D && b < 0x20 && b != 0x1B)) controls++;
         }
-        return ct > n / 20;
+        return controls > n / 20;
     }
 }

@@ -33,8 +33,8 @@ public static class UpdateCheck
         var sha  = Str(exe, "sha256").ToLowerInvariant();
         var exeUrl = Str(exe, "archive_url");
         if (exeUrl.Length == 0) exeUrl = Str(exe, "url");
-        if (sha.Length != 64 || !Uri.TryCreate(exeUrl, UriKind.Absolute, out var ex)
-            || ex.Scheme != Uri.UriSchemeHttps) return null;
+        if (sha.Length != 64 || !Uri.TryCreate(exeUrl, UriKind.Absolute, out var uri)
+            || uri.Scheme != Uri.UriSchemeHttps) return null;
 
         // With equal versions, only a differing build counts. Both the local icon stamp and the
         // remote commit must be non-empty, and neither may be a prefix of the other, so a short

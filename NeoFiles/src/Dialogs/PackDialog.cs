@@ -47,7 +47,6 @@ public sealed class PackDialog : FormDialog
                 Margin = new Thickness(0, 0, 16, 0),
                 IsEnabled = fmt != PackFormat.GZip || (entries.Count == 1 && !entries[0].IsDirectory),
             };
-            PackFormat f = fmt;
             radio.Checked += (_, _) =>
             {
                 // Endung passend zur Wahl
@@ -60,7 +59,7 @@ public sealed class PackDialog : FormDialog
                 // For GZ the source file's own extension is put back before the archive extension,
                 // so the name still shows the original type. entries[0] is the only entry here,
                 // because GZ is enabled only for a single file.
-                path.Text = p + (f == PackFormat.GZip ? Path.GetExtension(entries[0].Name) : "") + ArchiveWriter.Extension(f);
+                path.Text = p + (fmt == PackFormat.GZip ? Path.GetExtension(entries[0].Name) : "") + ArchiveWriter.Extension(fmt);
             };
             radios.Add((radio, fmt));
             formats.Children.Add(radio);
@@ -258,15 +257,14 @@ public sealed class LinkDialog : FormDialog
                 IsChecked = kind == LinkKind.Shortcut, IsEnabled = ok,
                 Margin = new Thickness(0, 3, 0, 3),
             };
-            LinkKind k = kind;
             radio.Checked += (_, _) =>
             {
                 string p = path.Text;
                 // Leaving the shortcut kind drops the four characters of ".lnk"; returning to it
                 // adds them again.
-                if (p.EndsWith(".lnk", StringComparison.OrdinalIgnoreCase) && k != LinkKind.Shortcut)
+                if (p.EndsWith(".lnk", StringComparison.OrdinalIgnoreCase) && kind != LinkKind.Shortcut)
                     path.Text = p[..^4];
-                else if (!p.EndsWith(".lnk", StringComparison.OrdinalIgnoreCase) && k == LinkKind.Shortcut)
+                else if (!p.EndsWith(".lnk", StringComparison.OrdinalIgnoreCase) && kind == LinkKind.Shortcut)
                     path.Text = p + ".lnk";
             };
             kinds.Add((radio, kind));
@@ -300,7 +298,7 @@ public sealed class ChoiceDialog : FormDialog
     /// -1 when nothing is checked, for example when the preselected index lies outside the options.
     /// </summary>
     public int Selected { get; private set; } = -1;
-    public string Text2 { get; private set; } = "";
+    public string FieldText { get; private set; } = "";
 
     private ChoiceDialog(string title, string prompt, string[] options, int selected,
                          string? fieldLabel, string? fieldValue)
@@ -316,12 +314,12 @@ public sealed class ChoiceDialog : FormDialog
             radios.Add(radio);
             body.Children.Add(radio);
         }
-        // The text field exists only when a label is given; without it Text2 stays empty.
+        // The text field exists only when a label is given; without it FieldText stays empty.
         TextBox? field = fieldLabel == null ? null : Field(body, fieldLabel, fieldValue ?? "");
         body.Children.Add(Buttons("OK", () =>
         {
             Selected = radios.FindIndex(r => r.IsChecked == true);
-            Text2 = field?.Text.Trim() ?? "";
+            FieldText = field?.Text.Trim() ?? "";
             // Accepts even when no option is checked.
             Accept();
         }));

@@ -35,9 +35,9 @@ public sealed class DuplicatesWindow : ToolWindow
         head.Children.Add(opts);
 
         var bar = new DockPanel { Margin = new Thickness(0, 12, 0, 10) };
-        var left = new StackPanel { Orientation = Orientation.Horizontal };
-        DockPanel.SetDock(left, Dock.Right);
-        left.Children.Add(Btn("Suchen", async (_, _) =>
+        var buttons = new StackPanel { Orientation = Orientation.Horizontal };
+        DockPanel.SetDock(buttons, Dock.Right);
+        buttons.Children.Add(Btn("Suchen", async (_, _) =>
         {
             // Cancels a search still running, so its results cannot overwrite those of the new
             // one.
@@ -69,8 +69,8 @@ public sealed class DuplicatesWindow : ToolWindow
             }
             catch (OperationCanceledException) { _status.Text = "Abgebrochen"; }
         }));
-        left.Children.Add(Btn("Abbrechen", (_, _) => _cts?.Cancel(), false));
-        left.Children.Add(Btn("Alle außer der ersten je Gruppe markieren", (_, _) =>
+        buttons.Children.Add(Btn("Abbrechen", (_, _) => _cts?.Cancel(), false));
+        buttons.Children.Add(Btn("Alle außer der ersten je Gruppe markieren", (_, _) =>
         {
             // ItemsSource is null before the first search.
             var rows = _list.ItemsSource as List<Row>;
@@ -81,7 +81,7 @@ public sealed class DuplicatesWindow : ToolWindow
             foreach (var g in rows.GroupBy(r => r.Group))
                 foreach (var r in g.Skip(1)) _list.SelectedItems.Add(r);
         }, false));
-        left.Children.Add(Btn("Auswahl in den Papierkorb", async (_, _) =>
+        buttons.Children.Add(Btn("Auswahl in den Papierkorb", async (_, _) =>
         {
             // The selection is copied before the dialog so the recycle call works on a fixed list.
             var sel = _list.SelectedItems.Cast<Row>().ToList();
@@ -93,7 +93,7 @@ public sealed class DuplicatesWindow : ToolWindow
             // listed, and groups reduced to one file remain.
             _list.ItemsSource = ((List<Row>)_list.ItemsSource).Where(r => File.Exists(r.Entry.FullPath)).ToList();
         }, false));
-        bar.Children.Add(left);
+        bar.Children.Add(buttons);
         _status.SetResourceReference(TextBlock.ForegroundProperty, "TextDim");
         bar.Children.Add(_status);
         head.Children.Add(bar);

@@ -28,12 +28,12 @@ public sealed class MultiRenameWindow : ToolWindow
         // Parent entries are dropped, so they are never renamed and never take a counter value.
         _entries = entries.Where(e => !e.IsParent).ToList();
 
-        TextBox Field(Panel cy, string label, string value)
+        TextBox Field(Panel panel, string label, string value)
         {
-            cy.Children.Add(Label(label, "TextDim"));
+            panel.Children.Add(Label(label, "TextDim"));
             var b = new TextBox { Text = value };
             b.TextChanged += (_, _) => Update();
-            cy.Children.Add((UIElement)b);
+            panel.Children.Add(b);
             return b;
         }
 
@@ -56,14 +56,13 @@ public sealed class MultiRenameWindow : ToolWindow
         {
             var b = new Button { Content = tok, ToolTip = tip, Padding = new Thickness(6, 2, 6, 2),
                 Margin = new Thickness(0, 0, 4, 4), MinWidth = 0, FontSize = 11 };
-            var token = tok;
             b.Click += (_, _) =>
             {
                 int caret = _name.CaretIndex;
-                _name.Text = _name.Text.Insert(caret, token);
+                _name.Text = _name.Text.Insert(caret, tok);
                 // Moves the caret past the inserted token so repeated clicks insert tokens in
                 // click order.
-                _name.CaretIndex = caret + token.Length;
+                _name.CaretIndex = caret + tok.Length;
                 _name.Focus();
             };
             tokens.Children.Add(b);

@@ -55,18 +55,18 @@ public sealed class SyncWindow : ToolWindow
         var opts = new WrapPanel { Margin = new Thickness(0, 10, 0, 0) };
         opts.Children.Add(new TextBlock { Text = "Maske:", VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 6, 0) });
         opts.Children.Add(_mask);
-        _sub = N(opts, "Unterordner", true);
-        _content = N(opts, "Nach Inhalt", false, "Dateien gleicher Größe Byte für Byte vergleichen (langsamer)");
-        _ignoreDate = N(opts, "Datum ignorieren");
-        _hours = N(opts, "Sommerzeit (±1 h) ignorieren", true);
-        _asym = N(opts, "Asymmetrisch (rechts = Kopie von links)", false, "Rechts wird an links angeglichen: neuere links kopieren, nur rechts vorhandene löschen");
+        _sub = OptionBox(opts, "Unterordner", true);
+        _content = OptionBox(opts, "Nach Inhalt", false, "Dateien gleicher Größe Byte für Byte vergleichen (langsamer)");
+        _ignoreDate = OptionBox(opts, "Datum ignorieren");
+        _hours = OptionBox(opts, "Sommerzeit (±1 h) ignorieren", true);
+        _asym = OptionBox(opts, "Asymmetrisch (rechts = Kopie von links)", false, "Rechts wird an links angeglichen: neuere links kopieren, nur rechts vorhandene löschen");
 
         var filters = new WrapPanel { Margin = new Thickness(0, 4, 0, 0) };
         filters.Children.Add(new TextBlock { Text = "Anzeigen:", Margin = new Thickness(0, 0, 8, 0) });
-        _showLeft = NT(filters, "nur links / links neuer", true);
-        _showRight = NT(filters, "nur rechts / rechts neuer", true);
-        _showDiff = NT(filters, "unterschiedlich", true);
-        _showEqual = NT(filters, "gleich", false);
+        _showLeft = FilterBox(filters, "nur links / links neuer", true);
+        _showRight = FilterBox(filters, "nur rechts / rechts neuer", true);
+        _showDiff = FilterBox(filters, "unterschiedlich", true);
+        _showEqual = FilterBox(filters, "gleich", false);
 
         var actions = new DockPanel { Margin = new Thickness(0, 12, 0, 10) };
         var btns = new StackPanel { Orientation = Orientation.Horizontal };
@@ -188,7 +188,7 @@ public sealed class SyncWindow : ToolWindow
         int deletions = work.Count(i => i.Action is SyncAction.DeleteLeft or SyncAction.DeleteRight);
         if (MessageDialog.Show(this, "Synchronisieren",
             $"{work.Count - deletions} Element(e) kopieren" + (deletions > 0 ? $" und {deletions} löschen" : "") + "?",
-            MessageBoxButton.YesNo, deletions > 0 ? Dialogs.DialogIcon.Question : Dialogs.DialogIcon.Info) != MessageBoxResult.Yes) return;
+            MessageBoxButton.YesNo, deletions > 0 ? DialogIcon.Question : DialogIcon.Info) != MessageBoxResult.Yes) return;
 
         // Disposed when the method ends, and _ctl is cleared before that.
         using var ctl = new OperationControl();
@@ -209,13 +209,13 @@ public sealed class SyncWindow : ToolWindow
         _status.Text = (result.Cancelled ? "Abgebrochen. " : "Fertig. ") +
                        $"{result.Files} Dateien, {result.Folders} Ordner" + (result.Errors.Count > 0 ? $", {result.Errors.Count} Fehler" : "");
         if (result.Errors.Count > 0)
-            MessageDialog.Show(this, "Synchronisieren", string.Join("\n", result.Errors.Take(20)), MessageBoxButton.OK, Dialogs.DialogIcon.Warning);
+            MessageDialog.Show(this, "Synchronisieren", string.Join("\n", result.Errors.Take(20)), MessageBoxButton.OK, DialogIcon.Warning);
     }
 
     /// <summary>
     /// Option boxes do not refresh anything, so they take effect on the next compare.
     /// </summary>
-    private static CheckBox N(Panel panel, string text, bool on = false, string? tip = null)
+    private static CheckBox OptionBox(Panel panel, string text, bool on = false, string? tip = null)
     {
         var c = new CheckBox { Content = text, IsChecked = on, Margin = new Thickness(0, 4, 16, 4), ToolTip = tip };
         panel.Children.Add(c);
@@ -224,7 +224,7 @@ public sealed class SyncWindow : ToolWindow
     /// <summary>
     /// Instance method because each filter box refreshes the list on click.
     /// </summary>
-    private CheckBox NT(Panel panel, string text, bool on)
+    private CheckBox FilterBox(Panel panel, string text, bool on)
     {
         var c = new CheckBox { Content = text, IsChecked = on, Margin = new Thickness(0, 0, 16, 0) };
         c.Click += (_, _) => Fill();

@@ -76,12 +76,12 @@ public sealed class ButtonBarDialog : FormDialog
             pars.Text = cur?.Parameters ?? "";
             start.Text = cur?.StartIn ?? "";
         };
-        var lb = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) };
+        var bar = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) };
         void Bt(string text, Action a)
         {
             var b = new Button { Content = text, Margin = new Thickness(0, 0, 6, 6) };
             b.Click += (_, _) => a();
-            lb.Children.Add(b);
+            bar.Children.Add(b);
         }
         Bt("Neu", () =>
         {
@@ -114,7 +114,7 @@ public sealed class ButtonBarDialog : FormDialog
             // The last entry (index Count - 1) cannot move down.
             if (i < items.Count - 1) { items.RemoveAt(i); items.Insert(i + 1, cur); Show(cur); }
         });
-        left.Children.Add(lb);
+        left.Children.Add(bar);
         right.Children.Add(Buttons("Übernehmen", () =>
         {
             Fill();
