@@ -1,4 +1,3 @@
-using System.IO;
 using FluentFTP;
 using NeoFiles.Core.IO;
 using NeoFiles.Core.Model;
@@ -6,7 +5,7 @@ using NeoFiles.Core.Model;
 namespace NeoFiles.Core.Remote;
 
 /// <summary>FTP/FTPS-Connector über FluentFTP – mit Passiv-Modus & TLS.</summary>
-public sealed class FtpSource : IFileSource, IDisposable {
+public sealed class FtpSource : IFileSource {
     private readonly AsyncFtpClient _client;
     /// <summary>FtpClient ist nicht thread-sicher.</summary>
     private readonly SemaphoreSlim _lock = new(1, 1);
@@ -85,7 +84,7 @@ public sealed class FtpSource : IFileSource, IDisposable {
     public Task<List<FileEntry>> ListAsync(string path, bool showHidden, bool showSystem, CancellationToken ct) =>
         Locked(async () => {
             var items = await _client.GetListing(RemotePath.Normalize(path),
-                FluentFTP.FtpListOption.AllFiles, ct).ConfigureAwait(false);
+                FtpListOption.AllFiles, ct).ConfigureAwait(false);
             // Names starting with '.' count as hidden.
             return items.Where(i => i.Name is not "." and not "..")
                         .Where(i => showHidden || !i.Name.StartsWith('.'))
@@ -118,7 +117,7 @@ public sealed class FtpSource : IFileSource, IDisposable {
             await Locked(async () => {
                 await using var fs = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None, 65536, FileOptions.Asynchronous);
                 var ok = await _client.DownloadStream(fs, item.SourcePath, 0, null, ct).ConfigureAwait(false);
-                if (!ok) throw new System.IO.IOException("Download fehlgeschlagen: " + item.SourcePath);
+                if (!ok) throw new IOException("Download fehlgeschlagen: " + item.SourcePath);
             }, ct).ConfigureAwait(false);
         } catch {
             File.Delete(temp);
@@ -188,7 +187,7 @@ public sealed class FtpSource : IFileSource, IDisposable {
                 // progress receives the running byte total, not increments.
                 var ok = await _src._client.UploadStream(source, p, FtpRemoteExists.Overwrite, true,
                     new Progress<FtpProgress>(pr => progress(pr.TransferredBytes)), ct).ConfigureAwait(false);
-                if (ok == FtpStatus.Failed) throw new System.IO.IOException("Upload fehlgeschlagen: " + p);
+                if (ok == FtpStatus.Failed) throw new IOException("Upload fehlgeschlagen: " + p);
                 // FTP kennt kein Upload-auf-Zeit-Stempel. Ohne diesen Aufruf bekommt die
                 // Kopie die aktuelle Uhrzeit – und der folgende Abgleich überspringt sie nie.
                 if (item.Modified > DateTime.MinValue.AddDays(1)) try {

@@ -14,8 +14,8 @@ namespace NeoFiles.Services;
 public sealed class AppSettings
 {
     /// <summary>
-    /// System.Text.Json rejects NaN as a number by default, so both option sets allow named
-    /// literals; without them Save would throw and the failure would be swallowed.
+    /// System.Text.Json rejects NaN as a number by default, so the options allow named literals;
+    /// without them Save would throw and the failure would be swallowed.
     /// </summary>
     public double WindowLeft { get; set; } = double.NaN;
     public double WindowTop { get; set; } = double.NaN;
@@ -72,7 +72,7 @@ public sealed class AppSettings
                 string json = File.ReadAllText(AppPaths.SettingsFile);
                 // A file containing the JSON literal null deserializes to null and falls back to
                 // defaults.
-                AppSettings s = JsonSerializer.Deserialize<AppSettings>(json, new JsonSerializerOptions { NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals }) ?? new AppSettings();
+                AppSettings s = JsonSerializer.Deserialize<AppSettings>(json, Json) ?? new AppSettings();
                 // Passwords are only held encrypted on disk. A blob from another user or machine,
                 // or a damaged one, becomes an empty password rather than failing the whole load.
                 foreach (RemoteConnection c in s.Connections) c.Password = Unprotect(c.ProtectedPassword);

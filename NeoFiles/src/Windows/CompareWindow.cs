@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using System.Windows.Media;
 using NeoFiles.Core.Tools;
 
@@ -48,7 +49,7 @@ public sealed class CompareWindow : ToolWindow
         // widening the list.
         ScrollViewer.SetHorizontalScrollBarVisibility(_list, ScrollBarVisibility.Disabled);
         _list.ItemTemplate = BuildTemplate();
-        _list.HorizontalContentAlignment = System.Windows.HorizontalAlignment.Stretch;
+        _list.HorizontalContentAlignment = HorizontalAlignment.Stretch;
 
         var head = new Grid { Margin = new Thickness(0, 0, 0, 6) };
         head.ColumnDefinitions.Add(new ColumnDefinition()); head.ColumnDefinitions.Add(new ColumnDefinition());
@@ -66,7 +67,7 @@ public sealed class CompareWindow : ToolWindow
         _ignoreWs.Click += (_, _) => Run();
 
         var bar = new DockPanel { Margin = new Thickness(0, 0, 0, 8) };
-        var opts = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+        var opts = new StackPanel { Orientation = Orientation.Horizontal };
         DockPanel.SetDock(opts, Dock.Right);
         opts.Children.Add(_ignoreCase);
         opts.Children.Add(_ignoreWs);
@@ -87,9 +88,9 @@ public sealed class CompareWindow : ToolWindow
 
         PreviewKeyDown += (_, e) =>
         {
-            if (e.Key == System.Windows.Input.Key.Escape) Close();
-            else if (e.Key is System.Windows.Input.Key.F8 or System.Windows.Input.Key.N) Jump(1);
-            else if (e.Key is System.Windows.Input.Key.F7 or System.Windows.Input.Key.P) Jump(-1);
+            if (e.Key == Key.Escape) Close();
+            else if (e.Key is Key.F8 or Key.N) Jump(1);
+            else if (e.Key is Key.F7 or Key.P) Jump(-1);
         };
         Loaded += (_, _) => Run();
     }
@@ -105,14 +106,14 @@ public sealed class CompareWindow : ToolWindow
         public string RightNo => Line.RightNumber?.ToString() ?? "";
         public string Right => Line.Right?.Replace("\t", "    ") ?? "";
         /// <summary>
-        /// An Added row has no left line, so its left side is shaded as a gap. A Removed row's
+        /// An Inserted row has no left line, so its left side is shaded as a gap. A Deleted row's
         /// right side gets the same shading.
         /// </summary>
-        public System.Windows.Media.Brush LeftBg => Line.Kind switch
+        public Brush LeftBg => Line.Kind switch
         {
             DiffKind.Deleted => Del, DiffKind.Changed => Chg, DiffKind.Inserted => Gap, _ => Brushes.Transparent
         };
-        public System.Windows.Media.Brush RightBg => Line.Kind switch
+        public Brush RightBg => Line.Kind switch
         {
             DiffKind.Inserted => Ins, DiffKind.Changed => Chg, DiffKind.Deleted => Gap, _ => Brushes.Transparent
         };
@@ -208,7 +209,7 @@ public sealed class CompareWindow : ToolWindow
     private int CountBlocks()
     {
         // A block is a run of consecutive rows that are not Same. For example, Same, Changed,
-        // Added, Same, Removed counts as 2.
+        // Inserted, Same, Deleted counts as 2.
         var n = 0; var inBlock = false;
         foreach (var r in _rows)
         {

@@ -43,7 +43,7 @@ public sealed class ListerWindow : ToolWindow
         var left = new StackPanel { Orientation = Orientation.Horizontal };
         Btn("\uE892", "Vorige Datei (P)", () => Step(-1));
         Btn("\uE893", "Nächste Datei (N)", () => Step(1));
-        left.Children.Add(new System.Windows.Controls.Border { Width = 1, Height = 20, Margin = new Thickness(6, 0, 6, 0), Background = (System.Windows.Media.Brush)System.Windows.Application.Current.FindResource("Line") });
+        left.Children.Add(new Border { Width = 1, Height = 20, Margin = new Thickness(6, 0, 6, 0), Background = (System.Windows.Media.Brush)Application.Current.FindResource("Line") });
         Btn("\uE8A5", "Automatisch (A)", () => Reload(ViewerMode.Auto));
         Btn("\uE8D2", "Text (1)", () => Reload(ViewerMode.Text));
         Btn("\uE943", "Hex (3)", () => Reload(ViewerMode.Hex));
