@@ -19,7 +19,7 @@ public interface IFileSource : IDisposable
     bool CanWrite { get; }
     char Separator { get; }
     Task<List<FileEntry>> ListAsync(string path, bool showHidden, bool showSystem, CancellationToken ct);
-    string GetParent(string path);
+    string? GetParent(string path);
     string Combine(string directory, string name);
     string GetRoot(string path);
     /// <summary>

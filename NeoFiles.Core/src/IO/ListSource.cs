@@ -64,7 +64,7 @@ public sealed class ListSource : IFileSource
     /// The entries are local files, so expanding, reading, deleting and renaming go to the local
     /// source.
     /// </summary>
-    public Task<List<TransferItem>> ExpandAsync(IReadOnlyList<FileEntry> entries, Wildcard filter, CancellationToken ct)
+    public Task<List<TransferItem>> ExpandAsync(IReadOnlyList<FileEntry> entries, Wildcard? filter, CancellationToken ct)
         => LocalSource.Instance.ExpandAsync(entries, filter, ct);
 
     public Task<Stream> OpenReadAsync(TransferItem item, CancellationToken ct) =>

@@ -25,7 +25,7 @@ public sealed class SearchOptions
     /// <summary>Auch innerhalb von Archiven</summary>
     public bool SearchInArchives { get; init; }
     /// <summary>Kodierung für die Textsuche</summary>
-    public System.Text.Encoding TextEncoding { get; init; }
+    public System.Text.Encoding? TextEncoding { get; init; }
     public long? MinSize { get; init; }
     public long? MaxSize { get; init; }
     public DateTime? ModifiedAfter { get; init; }

@@ -88,20 +88,20 @@ public sealed class SearchWindow : ToolWindow
         grid.Children.Add(left);
         grid.Children.Add(right);
 
-        var buttons = new DockPanel { Margin = new Thickness(0, 14, 0, 10) };
-        var bar = new StackPanel { Orientation = Orientation.Horizontal };
-        DockPanel.SetDock(bar, Dock.Right);
+        var bar = new DockPanel { Margin = new Thickness(0, 14, 0, 10) };
+        var buttons = new StackPanel { Orientation = Orientation.Horizontal };
+        DockPanel.SetDock(buttons, Dock.Right);
         // IsDefault makes Enter start a search anywhere in the window.
         _start = Btn("Suchen", (_, _) => Start(), true);
         _start.IsDefault = true;
-        bar.Children.Add(_start);
-        bar.Children.Add(Btn("Abbrechen", (_, _) => _cts?.Cancel(), false));
-        bar.Children.Add(Btn("Ergebnisse ins Panel", (_, _) => Feed(), false));
-        bar.Children.Add(Btn("Gehe zu Datei", (_, _) => GoTo(), false));
-        bar.Children.Add(Btn("Anzeigen (F3)", (_, _) => View(), false));
-        buttons.Children.Add(bar);
+        buttons.Children.Add(_start);
+        buttons.Children.Add(Btn("Abbrechen", (_, _) => _cts?.Cancel(), false));
+        buttons.Children.Add(Btn("Ergebnisse ins Panel", (_, _) => Feed(), false));
+        buttons.Children.Add(Btn("Gehe zu Datei", (_, _) => GoTo(), false));
+        buttons.Children.Add(Btn("Anzeigen (F3)", (_, _) => View(), false));
+        bar.Children.Add(buttons);
         _status.SetResourceReference(TextBlock.ForegroundProperty, "TextDim");
-        buttons.Children.Add(_status);
+        bar.Children.Add(_status);
 
         _list = MakeGrid(("Name", nameof(FileEntry.Name), 260), ("Ordner", nameof(FileEntry.RelativeDirectory), 420),
                          ("Größe", nameof(FileEntry.SizeText), 110), ("Datum", nameof(FileEntry.DateText), 130));
@@ -111,9 +111,9 @@ public sealed class SearchWindow : ToolWindow
 
         var body = new DockPanel();
         DockPanel.SetDock(grid, Dock.Top);
-        DockPanel.SetDock(buttons, Dock.Top);
+        DockPanel.SetDock(bar, Dock.Top);
         body.Children.Add(grid);
-        body.Children.Add(buttons);
+        body.Children.Add(bar);
         body.Children.Add(Card(_list));
         Content = body;
         Loaded += (_, _) => _name.Focus();
@@ -165,7 +165,7 @@ public sealed class SearchWindow : ToolWindow
                 TextWholeWord = _word.IsChecked == true,
                 TextIsRegex = _textRegex.IsChecked == true,
                 TextNegate = _negate.IsChecked == true,
-                TextEncoding = _encoding.SelectedIndex switch { 1 => System.Text.Encoding.UTF8, 2 => NeoFiles.Core.Tools.TextEncodingDetector.Ansi, 3 => System.Text.Encoding.Unicode, _ => null! },
+                TextEncoding = _encoding.SelectedIndex switch { 1 => System.Text.Encoding.UTF8, 2 => NeoFiles.Core.Tools.TextEncodingDetector.Ansi, 3 => System.Text.Encoding.Unicode, _ => null },
                 MinSize = ParseSize(_minSize.Text),
                 MaxSize = ParseSize(_maxSize.Text),
                 ModifiedAfter = ParseDate(_after.Text, false),
