@@ -1,4 +1,5 @@
 using System.Formats.Tar;
+using System.IO.Compression;
 using NeoFiles.Core.IO;
 using NeoFiles.Core.Model;
 using NeoFiles.Core.Ops;
@@ -16,7 +17,7 @@ public enum PackFormat { Zip, Tar, TarGz, GZip }
 public sealed class PackOptions
 {
     public PackFormat Format { get; init; } = PackFormat.Zip;
-    public System.IO.Compression.CompressionLevel Level { get; init; } = System.IO.Compression.CompressionLevel.Optimal;
+    public CompressionLevel Level { get; init; } = CompressionLevel.Optimal;
     public bool Separate { get; init; } = false;
     public bool MoveToArchive { get; init; } = false;
 }
@@ -72,7 +73,7 @@ public static class ArchiveWriter
                     var first = items.FirstOrDefault(i => !i.IsDirectory)
                         ?? throw new IOException("GZ kann nur eine einzelne Datei enthalten.");
                     await using var dst = File.Create(temp);
-                    await using var gz = new System.IO.Compression.GZipStream(dst, options.Level);
+                    await using var gz = new GZipStream(dst, options.Level);
                     await using var src = await source.OpenReadAsync(first, ct).ConfigureAwait(false);
                     await CopyAsync(src, gz, tracker, ctl).ConfigureAwait(false);
                     result.Files = 1;
@@ -81,7 +82,7 @@ public static class ArchiveWriter
                 else if (options.Format == PackFormat.Zip)
                 {
                     await using var dst = File.Create(temp);
-                    using var zip = new System.IO.Compression.ZipArchive(dst, System.IO.Compression.ZipArchiveMode.Create);
+                    using var zip = new ZipArchive(dst, ZipArchiveMode.Create);
                     foreach (var it in items)
                     {
                         ctl.WaitIfPaused();
@@ -116,7 +117,7 @@ public static class ArchiveWriter
                     // TarWriter leaves output open, so disposal runs in this order: tar finishes
                     // its end blocks, then gzip writes its trailer.
                     Stream output = options.Format == PackFormat.TarGz
-                        ? new System.IO.Compression.GZipStream(dst, options.Level) : dst;
+                        ? new GZipStream(dst, options.Level) : dst;
                     await using (output)
                     await using (var tar = new TarWriter(output, TarEntryFormat.Pax, leaveOpen: true))
                     {

@@ -1,3 +1,6 @@
+using System.Globalization;
+using System.Text.Json;
+
 namespace NeoFiles.Core.Branding;
 
 /// <summary>
@@ -29,16 +32,16 @@ public static class CompanyTheme
     /// </summary>
     public static CompanyThemeData? Parse(string json)
     {
-        using var doc = System.Text.Json.JsonDocument.Parse(json);
+        using var doc = JsonDocument.Parse(json);
         var root = doc.RootElement;
-        if (root.ValueKind != System.Text.Json.JsonValueKind.Object
+        if (root.ValueKind != JsonValueKind.Object
             || !root.TryGetProperty("version", out var v) || !v.TryGetInt32(out var version)
             || Str(root, "company_id") is not { Length: > 0 } id
-            || !root.TryGetProperty("colors", out var colors) || colors.ValueKind != System.Text.Json.JsonValueKind.Object)
+            || !root.TryGetProperty("colors", out var colors) || colors.ValueKind != JsonValueKind.Object)
             return null;
         var map = new Dictionary<string, uint>();
         foreach (var c in colors.EnumerateObject())
-            map[c.Name] = c.Value.ValueKind == System.Text.Json.JsonValueKind.String
+            map[c.Name] = c.Value.ValueKind == JsonValueKind.String
                 ? ParseColor(c.Value.GetString()!) : throw new FormatException("Ungültige Farbe: " + c.Value.GetRawText());
         return new CompanyThemeData { Version = version, CompanyId = id, CompanyName = Str(root, "company_name") ?? "", Colors = map };
     }
@@ -46,9 +49,9 @@ public static class CompanyTheme
     /// <summary>version, pack_url, sha256 and size are all required; null when one is missing.</summary>
     public static CompanyThemeFeed? ParseFeed(string json)
     {
-        using var doc = System.Text.Json.JsonDocument.Parse(json);
+        using var doc = JsonDocument.Parse(json);
         var root = doc.RootElement;
-        if (root.ValueKind != System.Text.Json.JsonValueKind.Object
+        if (root.ValueKind != JsonValueKind.Object
             || !root.TryGetProperty("version", out var v) || !v.TryGetInt32(out var version)
             || Str(root, "pack_url") is not { Length: > 0 } url
             || Str(root, "sha256") is not { Length: > 0 } sha
@@ -62,7 +65,7 @@ public static class CompanyTheme
     {
         var hex = text.Trim().TrimStart('#');
         if (hex.Length is not (6 or 8)) throw new FormatException("Ungültige Farbe: " + text);
-        var value = uint.Parse(hex, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture);
+        var value = uint.Parse(hex, NumberStyles.HexNumber, CultureInfo.InvariantCulture);
         return hex.Length == 6 ? 0xFF000000 | value : value;
     }
 
@@ -96,6 +99,6 @@ public static class CompanyTheme
     private static int G(uint c) => (int)(c >> 8) & 0xFF;
     private static int B(uint c) => (int)c & 0xFF;
 
-    private static string? Str(System.Text.Json.JsonElement e, string name) =>
-        e.TryGetProperty(name, out var v) && v.ValueKind == System.Text.Json.JsonValueKind.String ? v.GetString() : null;
+    private static string? Str(JsonElement e, string name) =>
+        e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
 }
