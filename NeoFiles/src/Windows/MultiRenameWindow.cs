@@ -87,17 +87,17 @@ public sealed class MultiRenameWindow : ToolWindow
 
         var c2 = Col(2);
         c2.Children.Add(CaptionText("ZÄHLER [C] & SCHREIBWEISE"));
-        var g = new System.Windows.Controls.Primitives.UniformGrid { Columns = 3 };
+        var counter = new System.Windows.Controls.Primitives.UniformGrid { Columns = 3 };
         var n0 = new StackPanel { Margin = new Thickness(0, 0, 6, 0) };
         _start = Field(n0, "Start", "1");
-        g.Children.Add(n0);
+        counter.Children.Add(n0);
         var n1 = new StackPanel { Margin = new Thickness(0, 0, 6, 0) };
         _step = Field(n1, "Schritt", "1");
-        g.Children.Add(n1);
+        counter.Children.Add(n1);
         var n2 = new StackPanel();
         _digits = Field(n2, "Stellen", "1");
-        g.Children.Add(n2);
-        c2.Children.Add(g);
+        counter.Children.Add(n2);
+        c2.Children.Add(counter);
         c2.Children.Add(Label("Groß-/Kleinschreibung", "TextDim"));
         _case = new ComboBox();
         foreach (var s in new[] { "Unverändert", "alles klein", "ALLES GROSS", "Erster Buchstabe groß", "Jedes Wort Groß" })
